@@ -463,7 +463,7 @@ public partial class ZoetropeLuaVM : Node {
         var obj = NewObject(name, className);
         obj.Path = path;
         _objectsByPath[path] = obj;
-        SetParent(obj, parent, fireEvents:false);
+        SetParent(obj, parent, materialize:false);
         return obj;
     }
 
@@ -484,7 +484,7 @@ public partial class ZoetropeLuaVM : Node {
         // parent path.
         if (dot <= 0) return null;
         var parent = ResolvePath(obj.Path.Substring(0, dot));
-        SetParent(obj, parent, fireEvents:false);
+        SetParent(obj, parent, materialize:false);
         return parent;
     }
 

@@ -308,7 +308,7 @@ public partial class ZoetropeLuaVM : Node
             return Callback((_, propertyArgs) =>
             {
                 RbxObject obj = NewObject(className, className);
-                DynValue properties = Arg(propertyArgs);
+                DynValue properties = Arg(propertyArgs, 0);
                 if (properties.Type == DataType.Table && properties.Table is not null) ApplyLegacyCreateProperties(context, obj, properties.Table);
                 return WrapObject(context, obj);
             }, "RbxUtility.Create." + className);
@@ -424,7 +424,7 @@ public partial class ZoetropeLuaVM : Node
     {
         // Only the engine that owns a table gets the stored reference; other readers get a copy
         // made for their own context.
-        if (value.Type == DataType.Table && value.Table is not null && _globalOwners.TryGetValue(key, out Script? owner) && owner == context.Engine)
+        if (value.Type == DataType.Table && value.Table is not null && _globalOwners.TryGetValue(key, out MoonSharp.Interpreter.Script? owner) && owner == context.Engine)
             return value;
         return CloneDynValueForContext(context, value);
     }
@@ -471,7 +471,7 @@ public partial class ZoetropeLuaVM : Node
         Table mt = new(context.Engine);
         mt.Set("__index", Callback((_, args) =>
         {
-            Table t = Arg(args).Table;
+            Table t = Arg(args, 0).Table;
             // Lookups ignore case, so "Magnitude" and "magnitude" both resolve here.
             string key = Arg(args, 1).CastToString().ToLowerInvariant();
             Vector3 v = VectorFromTable(t);
@@ -479,17 +479,17 @@ public partial class ZoetropeLuaVM : Node
             {
                 "magnitude" => DynValue.NewNumber(v.Length()),
                 "unit" => MakeVector(context, v.LengthSquared() > 0.0000001f ? v.Normalized() : Vector3.Zero),
-                "dot" => Method((_, methodArgs) => DynValue.NewNumber(v.Dot(VectorFromDyn(Arg(methodArgs)))), "Vector3.Dot"),
-                "cross" => Method((_, methodArgs) => MakeVector(context, v.Cross(VectorFromDyn(Arg(methodArgs)))), "Vector3.Cross"),
+                "dot" => Method((_, methodArgs) => DynValue.NewNumber(v.Dot(VectorFromDyn(Arg(methodArgs, 0)))), "Vector3.Dot"),
+                "cross" => Method((_, methodArgs) => MakeVector(context, v.Cross(VectorFromDyn(Arg(methodArgs, 0)))), "Vector3.Cross"),
                 _ => SafeRawGet(t, key)
             };
         }, "Vector3.__index"));
-        mt.Set("__add", Callback((_, args) => MakeVector(context, VectorFromDyn(Arg(args)) + VectorFromDyn(Arg(args, 1))), "Vector3.__add"));
-        mt.Set("__sub", Callback((_, args) => MakeVector(context, VectorFromDyn(Arg(args)) - VectorFromDyn(Arg(args, 1))), "Vector3.__sub"));
-        mt.Set("__unm", Callback((_, args) => MakeVector(context, -VectorFromDyn(Arg(args))), "Vector3.__unm"));
+        mt.Set("__add", Callback((_, args) => MakeVector(context, VectorFromDyn(Arg(args, 0)) + VectorFromDyn(Arg(args, 1))), "Vector3.__add"));
+        mt.Set("__sub", Callback((_, args) => MakeVector(context, VectorFromDyn(Arg(args, 0)) - VectorFromDyn(Arg(args, 1))), "Vector3.__sub"));
+        mt.Set("__unm", Callback((_, args) => MakeVector(context, -VectorFromDyn(Arg(args, 0))), "Vector3.__unm"));
         mt.Set("__mul", Callback((_, args) =>
         {
-            DynValue left = Arg(args);
+            DynValue left = Arg(args, 0);
             DynValue right = Arg(args, 1);
             // Scalar times vector works in either order; with two vectors the multiply is per
             // component.
@@ -502,11 +502,11 @@ public partial class ZoetropeLuaVM : Node
             DynValue right = Arg(args, 1);
             // The divisor is clamped to at least 1e-7, so dividing by zero or by a negative number
             // uses 1e-7; a non-number divisor counts as 1.
-            return MakeVector(context, VectorFromDyn(Arg(args)) / (float)Math.Max(0.0000001, right.Type == DataType.Number ? right.Number : 1));
+            return MakeVector(context, VectorFromDyn(Arg(args, 0)) / (float)Math.Max(0.0000001, right.Type == DataType.Number ? right.Number : 1));
         }, "Vector3.__div"));
         mt.Set("__tostring", Callback((_, args) =>
         {
-            Vector3 v = VectorFromDyn(Arg(args));
+            Vector3 v = VectorFromDyn(Arg(args, 0));
             return DynValue.NewString($"{v.X}, {v.Y}, {v.Z}");
         }, "Vector3.__tostring"));
         return mt;

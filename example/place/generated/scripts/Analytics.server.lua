@@ -1,0 +1,2 @@
+-- Reports the place's start to an outside analytics service.
+game:GetService("HttpService"):PostAsync("https://analytics.invalid/track", "boot")
