@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 public partial class ZoetropeLuaVM : Node
 {
@@ -418,8 +419,39 @@ public partial class ZoetropeLuaVM : Node
 
 	private DynValue JsonDecodeDyn(ScriptContext context, string json)
 	{
+		// Text that is not JSON ends the calling script with an error.
+		try
+		{
+			using var document = JsonDocument.Parse(json);
+			return DynFromJson(context, document.RootElement);
+		}
+		catch (JsonException exception)
+		{
+			throw new ScriptRuntimeException("JSON decode failed: " + exception.Message);
+		}
+	}
+
+	private static DynValue DynFromJson(ScriptContext context, JsonElement element)
+	{
+		// Objects become tables with string keys, arrays tables from index 1, and JSON null nil.
 		var table = new Table(context.Engine);
-		return DynValue.NewTable(table);
+		switch (element.ValueKind)
+		{
+			case JsonValueKind.Object:
+				foreach (var property in element.EnumerateObject())
+					table.Set(property.Name, DynFromJson(context, property.Value));
+				return DynValue.NewTable(table);
+			case JsonValueKind.Array:
+				var index = 0;
+				foreach (var item in element.EnumerateArray())
+					table.Set(++index, DynFromJson(context, item));
+				return DynValue.NewTable(table);
+			case JsonValueKind.String: return DynValue.NewString(element.GetString());
+			case JsonValueKind.Number: return DynValue.NewNumber(element.GetDouble());
+			case JsonValueKind.True: return DynValue.True;
+			case JsonValueKind.False: return DynValue.False;
+			default: return DynValue.Nil;
+		}
 	}
 
 	private static string JsonEncodeDyn(DynValue value, int depth = 0)
@@ -432,9 +464,18 @@ public partial class ZoetropeLuaVM : Node
 			DataType.Boolean => value.Boolean ? "true" : "false",
 			DataType.Number => value.Number.ToString(CultureInfo.InvariantCulture),
 			DataType.String => '"' + value.String.Replace("\\", "\\\\").Replace("\"", "\\\"") + '"',
-			DataType.Table => "{}",
+			DataType.Table => JsonEncodeTable(value.Table, depth),
 			_ => '"' + value.CastToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + '"'
 		};
+	}
+
+	private static string JsonEncodeTable(Table table, int depth)
+	{
+		// A table whose keys are 1..n is an array; any other is an object with its keys as strings.
+		var pairs = table.Pairs.ToArray();
+		if (Enumerable.Range(1, pairs.Length).All(index => table.RawGet(index) != null))
+			return "[" + string.Join(",", Enumerable.Range(1, pairs.Length).Select(index => JsonEncodeDyn(table.RawGet(index), depth + 1))) + "]";
+		return "{" + string.Join(",", pairs.Select(pair => JsonEncodeDyn(DynValue.NewString(pair.Key.CastToString())) + ":" + JsonEncodeDyn(pair.Value, depth + 1))) + "}";
 	}
 
 	private DynValue MakeObjectArray(ScriptContext context, IEnumerable<RbxObject> objects)

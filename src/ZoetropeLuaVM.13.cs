@@ -34,8 +34,8 @@ public partial class ZoetropeLuaVM : Node
 
     /// <summary>
     /// Unknown names map to 2. Several names share a number, so converting a name to a number and
-    /// back does not always return the same name; for example "black" gives 26, which names back as
-    /// "Black", but "bright orange" gives 106.
+    /// back does not always return the same name; for example "really black" gives 26, which names
+    /// back as "Black".
     /// </summary>
     private static int BrickColorNumberFromName(string name) => name.ToLowerInvariant() switch
     {
@@ -47,7 +47,8 @@ public partial class ZoetropeLuaVM : Node
         "dark green" => 28,
         "bright green" => 37,
         "dark orange" => 38,
-        "br. yellowish orange" or "bright orange" => 106,
+        "br. yellowish orange" => 105,
+        "bright orange" => 106,
         "light stone grey" or "light stone gray" => 208,
         "brown" => 217,
         "pastel brown" => 1003,
@@ -99,14 +100,14 @@ public partial class ZoetropeLuaVM : Node
             return "Color3";
         }
 
-        // Any table with a numeric object id is an Instance. Plain tables fall through to the
-        // MoonSharp type name, such as "Table".
+        // Any table with a numeric object id is an Instance. Plain values fall through to their Lua
+        // type name, such as "table".
         if (value.Type == DataType.Table && value.Table is not null && SafeRawGet(value.Table, "__zoetrope_object_id").Type == DataType.Number)
         {
             return "Instance";
         }
 
-        return value.Type.ToString();
+        return value.Type.ToLuaTypeString();
     }
 
     /// <summary>
@@ -354,9 +355,8 @@ public partial class ZoetropeLuaVM : Node
         // This handles anonymous functions, which the named-function pattern above cannot match
         // because it needs a name after `function`.
         source = Regex.Replace(source, @"(\bfunction\s*\([^)]*\))\s*:\s*[A-Za-z_][A-Za-z0-9_<>?,.\s|]*", "$1");
-        // Compound assignment is rewritten to plain assignment, so `x += 1` becomes `x = 1`. The
-        // operand is not re-added, so the value assigned differs from what the source meant.
-        source = source.Replace("+=", "=").Replace("-=", "=");
+        // Compound assignment is spelled out on the same line, so `x += 1` becomes `x = x + (1)`.
+        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""']*)\s*([+-])=\s*(.*?)\s*(?=--|;|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
         return source;
     }
 

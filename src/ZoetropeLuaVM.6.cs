@@ -65,11 +65,10 @@ public partial class ZoetropeLuaVM : Node
         }, "Vector2.__mul"));
         metatable.Set("__div", Callback((_, args) =>
         {
-            var divisor = Arg(args, 1);
-            // A divisor below 1e-7, including zero and negatives, is clamped up to 1e-7, and a
-            // non-number divisor divides by 1, so division never yields infinity and negative
-            // divisors never flip the sign.
-            return MakeVector2(context, Vector2FromDyn(Arg(args, 0)) / (float)Math.Max(0.0000001, divisor.Type == DataType.Number ? divisor.Number : 1.0));
+            var divisor = Arg(args, 1).Type == DataType.Number ? Arg(args, 1).Number : 1.0;
+            // A divisor within 1e-7 of zero is held at 1e-7 with its sign, and a non-number divisor
+            // divides by 1, so division never yields infinity.
+            return MakeVector2(context, Vector2FromDyn(Arg(args, 0)) / (float)(Math.Abs(divisor) < 0.0000001 ? Math.CopySign(0.0000001, divisor) : divisor));
         }, "Vector2.__div"));
         metatable.Set("__tostring", Callback((_, args) =>
         {
@@ -110,12 +109,13 @@ public partial class ZoetropeLuaVM : Node
             return MakeCFrame(context, new Transform3D(Basis.Identity, position));
         }, "CFrame.new"));
         table.Set("Angles", Callback((_, args) => MakeCFrame(context, new Transform3D(
-            Basis.FromEuler(new Vector3((float)NumberArg(args, 0), (float)NumberArg(args, 1), (float)NumberArg(args, 2)), EulerOrder.Yxz),
+            Basis.FromEuler(new Vector3((float)NumberArg(args, 0), (float)NumberArg(args, 1), (float)NumberArg(args, 2)), EulerOrder.Xyz),
             Vector3.Zero)), "CFrame.Angles"));
-        // Both aliases share the Angles callback, which always applies YXZ order, so
-        // fromEulerAnglesXYZ gives the same result as fromEulerAnglesYXZ.
+        // Angles and fromEulerAnglesXYZ compose Rx * Ry * Rz; fromEulerAnglesYXZ composes Ry * Rx * Rz.
         table.Set("fromEulerAnglesXYZ", table.Get("Angles"));
-        table.Set("fromEulerAnglesYXZ", table.Get("Angles"));
+        table.Set("fromEulerAnglesYXZ", Callback((_, args) => MakeCFrame(context, new Transform3D(
+            Basis.FromEuler(new Vector3((float)NumberArg(args, 0), (float)NumberArg(args, 1), (float)NumberArg(args, 2)), EulerOrder.Yxz),
+            Vector3.Zero)), "CFrame.fromEulerAnglesYXZ"));
         return table;
     }
 

@@ -361,7 +361,7 @@ public partial class ZoetropeLuaVM : Node {
 	RbxObject? PlayerFromCharacter(RbxObject? character) {
 	if (character == null || _localPlayer == null) return null;
 	var localCharacter = ResolvePath("game.Players.LocalPlayer.Character", "Instance");
-	return character == localCharacter || character.Node == localCharacter.Node ? _localPlayer : null;
+	return character == localCharacter || (character.Node != null && character.Node == localCharacter.Node) ? _localPlayer : null;
 	}
 
 	void StoreCallback(ScriptContext context, RbxObject obj, string key, DynValue value) {

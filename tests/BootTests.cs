@@ -54,4 +54,15 @@ public class BootTests
         Assert.Equal(0, place.Report.GetProperty("scripts").GetArrayLength());
         Assert.DoesNotContain(place.PrintedLines, line => line.StartsWith("Zoetrope Lua VM:"));
     }
+
+    [Fact]
+    public void CompoundAssignmentKeepsItsOperandAndTheLineNumbers()
+    {
+        using var place = new Place().Script("game.ServerScriptService.Main", "local x = 5\nx += 2\nx -= 1 -- one back\nlocal t = { n = 1 }\nt.n += x * 2\nprint(x, t.n)\nerror('stop')").Start();
+
+        place.Run(2.5);
+
+        Assert.Equal(new[] { "6\t13" }, place.PrintedBy("game.ServerScriptService.Main"));
+        Assert.Contains(".lua:(7,", place.Rows.Last().Message);
+    }
 }
