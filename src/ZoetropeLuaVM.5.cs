@@ -249,6 +249,7 @@ public partial class ZoetropeLuaVM : Node
             case "part0":
             case "part1":
             case "targetfilter":
+            case "occupant":
                 return ReferenceValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
             case "c0":
             case "c1":
@@ -256,7 +257,6 @@ public partial class ZoetropeLuaVM : Node
             case "walktopart":
                 return StoredValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
             case "value": return ObjectValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
-            case "occupant": return StoredValueForContext(context, obj, key, DynValue.Nil);
             case "targetpoint": return _mouse != null ? GetMember(context, _mouse, "Hit").Table.Get("p") : MakeVector(context, Vector3.Zero);
             case "unitray":
                 if (obj == _mouse) return MakeMouseRay(context);

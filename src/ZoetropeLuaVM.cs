@@ -244,6 +244,7 @@ public partial class ZoetropeLuaVM : Node
         IndexManifestInstances(manifest);
         IndexManifestScripts(scripts);
         HydratePlayerGuiFromStarterGui();
+        MaterializeExistingWorldGuis();
         var scriptOffset = 0.0;
         foreach (var variant in scripts)
         {

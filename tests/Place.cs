@@ -90,6 +90,28 @@ internal sealed class Place : IDisposable
 
     public Variant Summary(string key) => Vm.GetRuntimeSummary()[key];
 
+    /// <summary>A world part as a game's scene holds it: a body with a box shape and the object's metas.</summary>
+    public static RigidBody3D Part(string path, string className, Vector3 position, float size = 2)
+    {
+        var part = new RigidBody3D { Name = path[(path.LastIndexOf('.') + 1)..], Position = position };
+        part.SetMeta("roblox_path", path);
+        part.SetMeta("roblox_class", className);
+        part.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = Vector3.One * size } });
+        return part;
+    }
+
+    /// <summary>The nodes of the tree, depth first.</summary>
+    public IEnumerable<Node> Nodes(Node from = null)
+    {
+        from ??= Tree.Root;
+        yield return from;
+        foreach (var child in from.GetChildren())
+            foreach (var node in Nodes(child))
+                yield return node;
+    }
+
+    public T Node<T>(string name, Node from = null) where T : Node => Nodes(from).OfType<T>().First(node => node.Name.ToString() == name);
+
     /// <summary>The printed text of one script, without the VM's line prefix.</summary>
     public string[] PrintedBy(string instancePath) => PrintedLines.Where(line => line.StartsWith("[Zoetrope:" + instancePath + "] ")).Select(line => line[(line.IndexOf("] ") + 2)..]).ToArray();
 
