@@ -47,7 +47,8 @@ public partial class ZoetropeLuaVM : Node
             case "cframe":
             case "coordinateframe":
                 StoreValue(obj, key, value);
-                SetCFrame(obj, CFrameFromDyn(value));
+                // A Camera's CFrame goes through ApplyCameraProperty, so it keeps facing a stored Focus.
+                if (obj.ClassName.Equals("Camera", StringComparison.OrdinalIgnoreCase)) ApplyCameraProperty(obj, key, value); else SetCFrame(obj, CFrameFromDyn(value));
                 UpdateActuatorValue(obj, key, value);
                 break;
             case "focus":
@@ -241,11 +242,6 @@ public partial class ZoetropeLuaVM : Node
             case "enabled":
             case "visible":
             case "text":
-            case "throttle":
-            case "steer":
-            case "maxspeed":
-            case "torque":
-            case "turnspeed":
             case "part0":
             case "part1":
             case "targetfilter":
@@ -253,6 +249,12 @@ public partial class ZoetropeLuaVM : Node
                 return ReferenceValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
             case "c0":
             case "c1":
+            // Numbers such as a reversing Throttle of -1 are read as stored, not as object references.
+            case "throttle":
+            case "steer":
+            case "maxspeed":
+            case "torque":
+            case "turnspeed":
             case "walktopoint":
             case "walktopart":
                 return StoredValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
