@@ -17,7 +17,6 @@ namespace Godot.Collections
             set => _items[key] = value;
         }
 
-        public void Add(Variant key, Variant value) => _items.Add(key, value);
         public bool ContainsKey(Variant key) => _items.ContainsKey(key);
         public bool TryGetValue(Variant key, out Variant value) => _items.TryGetValue(key, out value);
         public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _items.GetEnumerator();
@@ -56,12 +55,6 @@ namespace Godot.Collections
         private readonly List<T> _items = new();
 
         public int Count => _items.Count;
-
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
 
         public void Add(T item) => _items.Add(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();

@@ -34,7 +34,6 @@ namespace Godot
         public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
         public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
         public static Vector2 operator *(Vector2 a, float s) => new(a.X * s, a.Y * s);
-        public static Vector2 operator *(float s, Vector2 a) => a * s;
         public static Vector2 operator /(Vector2 a, float s) => new(a.X / s, a.Y / s);
 
         public bool Equals(Vector2 other) => X == other.X && Y == other.Y;
@@ -76,7 +75,6 @@ namespace Godot
         public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
         public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
         public static Vector3 operator *(Vector3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3 operator *(float s, Vector3 a) => a * s;
         public static Vector3 operator /(Vector3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
 
         public bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
@@ -87,12 +85,12 @@ namespace Godot
 
     public struct Quaternion
     {
-        public float X;
-        public float Y;
-        public float Z;
-        public float W;
+        internal float X;
+        internal float Y;
+        internal float Z;
+        internal float W;
 
-        public Quaternion(float x, float y, float z, float w)
+        internal Quaternion(float x, float y, float z, float w)
         {
             X = x;
             Y = y;

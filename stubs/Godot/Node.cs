@@ -12,7 +12,6 @@ namespace Godot
         public enum ProcessModeEnum
         {
             Inherit = 0,
-            Pausable = 1,
             Always = 3,
             Disabled = 4
         }

@@ -11,7 +11,7 @@ namespace Godot
     {
         private readonly string _value;
 
-        public StringName(string value)
+        private StringName(string value)
         {
             _value = value ?? "";
         }
@@ -28,10 +28,7 @@ namespace Godot
     {
         public ScriptPathAttribute(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
     }
 
     public class GodotObject : IDisposable

@@ -35,12 +35,9 @@ namespace Godot
 
         public static implicit operator Variant(bool value) => new(Type.Bool, value);
         public static implicit operator Variant(int value) => new(Type.Int, (long)value);
-        public static implicit operator Variant(uint value) => new(Type.Int, (long)value);
         public static implicit operator Variant(long value) => new(Type.Int, value);
-        public static implicit operator Variant(float value) => new(Type.Float, (double)value);
         public static implicit operator Variant(double value) => new(Type.Float, value);
         public static implicit operator Variant(string value) => value == null ? default : new(Type.String, value);
-        public static implicit operator Variant(StringName value) => value == null ? default : new(Type.String, value.ToString());
         public static implicit operator Variant(Vector2 value) => new(Type.Vector2, value);
         public static implicit operator Variant(Vector3 value) => new(Type.Vector3, value);
         public static implicit operator Variant(Color value) => new(Type.Color, value);
@@ -104,7 +101,7 @@ namespace Godot
             float number => number,
             double number => number,
             string text => text,
-            StringName name => name,
+            StringName name => name.ToString(),
             Vector2 vector => vector,
             Vector3 vector => vector,
             Color color => color,
@@ -125,7 +122,7 @@ namespace Godot
             if (type == typeof(float)) return (float)AsDouble();
             if (type == typeof(double)) return AsDouble();
             if (type == typeof(string)) return AsString();
-            if (type == typeof(StringName)) return new StringName(AsString());
+            if (type == typeof(StringName)) return (StringName)AsString();
             if (type == typeof(Collections.Dictionary)) return AsGodotDictionary();
             if (type == typeof(Collections.Array)) return AsGodotArray();
             return _value != null && type.IsInstanceOfType(_value) ? _value : null;
