@@ -92,7 +92,7 @@ gui.Panel.Visible = false");
         Directory.CreateDirectory(Path.Combine(place.Root, "assets", "textures"));
         // The PNG signature and the IHDR header of a 128 x 64 image.
         File.WriteAllBytes(Path.Combine(place.Root, "assets", "textures", "555.png"), new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 128, 0, 0, 0, 64, 8, 6, 0, 0, 0 });
-        using (place.Instance("game.Workspace.Sign.SurfaceGui", "SurfaceGui").Instance("game.Workspace.Sign.SurfaceGui.Logo", "ImageLabel", new { Image = "rbxassetid://555" })
+        using (place.Instance("game.Workspace.Sign.SurfaceGui", "SurfaceGui").Instance("game.Workspace.Sign.SurfaceGui.Logo", "ImageLabel", new { Image = "asset/555" })
             .Start(root => root.AddChild(Place.Part("game.Workspace.Sign", "Part", new Vector3(0, 0, -10)))))
         {
             var sprite = place.Node<Sprite3D>("Logo", place.Node<RigidBody3D>("Sign"));
