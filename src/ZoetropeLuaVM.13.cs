@@ -355,8 +355,9 @@ public partial class ZoetropeLuaVM : Node
         // This handles anonymous functions, which the named-function pattern above cannot match
         // because it needs a name after `function`.
         source = Regex.Replace(source, @"(\bfunction\s*\([^)]*\))\s*:\s*[A-Za-z_][A-Za-z0-9_<>?,.\s|]*", "$1");
-        // Compound assignment is spelled out on the same line, so `x += 1` becomes `x = x + (1)`.
-        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""']*)\s*([+-])=\s*(.*?)\s*(?=--|;|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
+        // Compound assignment is spelled out on the same line, so `x += 1` becomes `x = x + (1)`; the
+        // operand ends at a comment, a semicolon, a closing keyword or the line's end.
+        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""']*)\s*([+-])=\s*(.*?)\s*(?=--|;|\b(?:end|else|elseif)\b|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
         return source;
     }
 

@@ -58,7 +58,7 @@ public class BootTests
     [Fact]
     public void CompoundAssignmentKeepsItsOperandAndTheLineNumbers()
     {
-        using var place = new Place().Script("game.ServerScriptService.Main", "local x = 5\nx += 2\nx -= 1 -- one back\nlocal t = { n = 1 }\nt.n += x * 2\nprint(x, t.n)\nerror('stop')").Start();
+        using var place = new Place().Script("game.ServerScriptService.Main", "local x = 5\nx += 2\nx -= 1 -- one back\nlocal t = { n = 1 }\nif x > 0 then t.n += x * 2 else t.n -= 1 end\nprint(x, t.n)\nerror('stop')").Start();
 
         place.Run(2.5);
 
