@@ -246,6 +246,7 @@ public partial class ZoetropeLuaVM : Node
             case "part1":
             case "targetfilter":
             case "occupant":
+            case "team":
                 return ReferenceValueForContext(context, obj, key, DefaultPropertyValue(context, obj, key));
             case "c0":
             case "c1":

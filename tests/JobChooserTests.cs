@@ -24,7 +24,7 @@ public class JobChooserTests
         var player = new PlayerController();
         using var place = PizzaPlace(@"
 script.Parent.LoadPlayer.OnServerEvent:connect(function(player, atHome)
-    print(player.Name, atHome, player.TeamColor.Name, player.Neutral)
+    print(player.Name, atHome, player.Team.Name, player.TeamColor.Name, player.Neutral)
 end)", player);
         place.Run(0.5);
 
@@ -36,7 +36,7 @@ end)", player);
         place.Run(2.5);
 
         Assert.False(chooser.Visible);
-        Assert.Equal(new[] { "LocalPlayer\tfalse\tBright yellow\tfalse" }, place.PrintedBy("game.Workspace.LeaderboardService.Main"));
+        Assert.Equal(new[] { "LocalPlayer\tfalse\tCook\tBright yellow\tfalse" }, place.PrintedBy("game.Workspace.LeaderboardService.Main"));
         Assert.StartsWith("Teams\nCook\nLocalPlayer  Playing", place.Node<Label>("TeamsList").Text);
         Assert.Equal((63.50021f * 0.5f, 72.99988f * 0.5f), (player.GlobalPosition.X, player.GlobalPosition.Z));
         var statuses = place.Rows.Select(row => row.Status).ToArray();
