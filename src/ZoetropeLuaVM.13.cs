@@ -335,6 +335,15 @@ public partial class ZoetropeLuaVM : Node
     /// Only a real number is accepted. A numeric string gets the fallback rather than being parsed.
     /// </summary>
     private static double NumberArg(CallbackArguments args, int index, double fallback = 0d) => Arg(args, index).Type == DataType.Number ? Arg(args, index).Number : fallback;
+    /// <summary>
+    /// A divisor within 1e-7 of zero is held at 1e-7 with its sign, so dividing a vector by zero never
+    /// yields infinity; a non-number divisor counts as 1.
+    /// </summary>
+    private static float VectorDivisor(DynArray value)
+    {
+        var divisor = value.Type == DataType.Number ? value.Number : 1.0;
+        return (float)(Math.Abs(divisor) < 0.0000001 ? Math.CopySign(0.0000001, divisor) : divisor);
+    }
     private static bool IsFunction(DynArray value) => value.Type == DataType.Function || value.Type == DataType.ClrFunction;
 
     private static string PreprocessLuau(string source)

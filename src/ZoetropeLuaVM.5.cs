@@ -502,11 +502,7 @@ public partial class ZoetropeLuaVM : Node
         }, "Vector3.__mul"));
         mt.Set("__div", Callback((_, args) =>
         {
-            DynValue right = Arg(args, 1);
-            double divisor = right.Type == DataType.Number ? right.Number : 1;
-            // A divisor within 1e-7 of zero is held at 1e-7 with its sign, so dividing by zero never
-            // yields infinity; a non-number divisor counts as 1.
-            return MakeVector(context, VectorFromDyn(Arg(args, 0)) / (float)(Math.Abs(divisor) < 0.0000001 ? Math.CopySign(0.0000001, divisor) : divisor));
+            return MakeVector(context, VectorFromDyn(Arg(args, 0)) / VectorDivisor(Arg(args, 1)));
         }, "Vector3.__div"));
         mt.Set("__tostring", Callback((_, args) =>
         {

@@ -65,10 +65,7 @@ public partial class ZoetropeLuaVM : Node
         }, "Vector2.__mul"));
         metatable.Set("__div", Callback((_, args) =>
         {
-            var divisor = Arg(args, 1).Type == DataType.Number ? Arg(args, 1).Number : 1.0;
-            // A divisor within 1e-7 of zero is held at 1e-7 with its sign, and a non-number divisor
-            // divides by 1, so division never yields infinity.
-            return MakeVector2(context, Vector2FromDyn(Arg(args, 0)) / (float)(Math.Abs(divisor) < 0.0000001 ? Math.CopySign(0.0000001, divisor) : divisor));
+            return MakeVector2(context, Vector2FromDyn(Arg(args, 0)) / VectorDivisor(Arg(args, 1)));
         }, "Vector2.__div"));
         metatable.Set("__tostring", Callback((_, args) =>
         {
