@@ -351,23 +351,32 @@ public partial class ZoetropeLuaVM : Node
         // Normalise line endings first so the multiline anchors below see every line end as a bare
         // newline; otherwise '$' would not match before a carriage return.
         source = source.Replace("\r\n", "\n");
+        // String literals and comments are set aside behind numbered markers first, so no rewrite
+        // below reaches into them; a comment's marker keeps its leading "--".
+        var literals = new List<string>();
+        source = Regex.Replace(source, @"--\[(=*)\[[\s\S]*?\]\1\]|--[^\n]*|\[(=*)\[[\s\S]*?\]\2\]|""(?:\\[\s\S]|[^""\\\n])*""|'(?:\\[\s\S]|[^'\\\n])*'", match =>
+        {
+            var dashes = match.Value.StartsWith("--") ? "--" : "";
+            literals.Add(match.Value[dashes.Length..]);
+            return dashes + "\u0001" + (literals.Count - 1) + "\u0001";
+        });
         // Whole-line type declarations are blanked rather than deleted, so the line count and the
-        // line numbers in later errors stay the same.
-        source = Regex.Replace(source, @"^\s*export\s+type\s+.+$", "", RegexOptions.Multiline);
-        source = Regex.Replace(source, @"^\s*type\s+\w+\s*=.+$", "", RegexOptions.Multiline);
+        // line numbers in later errors stay the same. No pattern below crosses a line end.
+        source = Regex.Replace(source, @"^[ \t]*export[ \t]+type[ \t]+.+$", "", RegexOptions.Multiline);
+        source = Regex.Replace(source, @"^[ \t]*type[ \t]+\w+[ \t]*=.+$", "", RegexOptions.Multiline);
         // A common type anchor is `part: MeshPart)`.  Removing everything after the colon
         // would erase the closing parenthesis and make MoonSharp interpret the type name as an
         // argument.  Erase the annotation but retain the delimiter that ended the parameter.
-        source = Regex.Replace(source, @"([A-Za-z_][A-Za-z0-9_]*)\s*:\s*[A-Za-z_][A-Za-z0-9_<>?,.\s|]*([,)=])", "$1$2");
+        source = Regex.Replace(source, @"([A-Za-z_][A-Za-z0-9_]*)[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_<>?,. \t|]*([,)=])", "$1$2");
         // Preserve the parameter list and discard only the return annotation.
-        source = Regex.Replace(source, @"(function\s+[A-Za-z_][A-Za-z0-9_.:]*\s*\([^)]*\))\s*:\s*[A-Za-z_][A-Za-z0-9_<>?,.\s|]*", "$1");
+        source = Regex.Replace(source, @"(function\s+[A-Za-z_][A-Za-z0-9_.:]*\s*\([^)]*\))[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_<>?,. \t|]*", "$1");
         // This handles anonymous functions, which the named-function pattern above cannot match
         // because it needs a name after `function`.
-        source = Regex.Replace(source, @"(\bfunction\s*\([^)]*\))\s*:\s*[A-Za-z_][A-Za-z0-9_<>?,.\s|]*", "$1");
+        source = Regex.Replace(source, @"(\bfunction\s*\([^)]*\))[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_<>?,. \t|]*", "$1");
         // Compound assignment is spelled out on the same line, so `x += 1` becomes `x = x + (1)`; the
         // operand ends at a comment, a semicolon, a closing keyword or the line's end.
-        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""']*)\s*([+-])=\s*(.*?)\s*(?=--|;|\b(?:end|else|elseif)\b|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
-        return source;
+        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""'\u0001]*)[ \t]*([+-])=[ \t]*(.*?)[ \t]*(?=--|;|\b(?:end|else|elseif)\b|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
+        return Regex.Replace(source, @"\u0001(\d+)\u0001", match => literals[int.Parse(match.Groups[1].Value)]);
     }
 
     private static bool LooksLikeProse(string source)

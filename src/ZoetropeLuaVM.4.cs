@@ -66,8 +66,8 @@ public partial class ZoetropeLuaVM : Node
 					foreach (var child in obj.Children.ToArray()) DestroyObject(child);
 					return Dynamic.Nil;
 				}, key);
-			// Objects with an empty path report their bare name as the full name.
-			case "getfullname": return Method((_, _) => Dynamic.NewString(obj.Path == "" ? obj.Name : obj.Path), key);
+			// Objects made or cloned during play have no path and report the path of their parents.
+			case "getfullname": return Method((_, _) => Dynamic.NewString(obj.Path == "" ? CurrentObjectPath(obj) : obj.Path), key);
 			case "isdescendantof": return Method((_, args) => Dynamic.NewBoolean(IsDescendantOf(obj, ObjectArg(args, 0))), key);
 			// Reuses the descendant check with the arguments swapped: A is an ancestor of B
 			// exactly when B is a descendant of A.
@@ -158,6 +158,7 @@ public partial class ZoetropeLuaVM : Node
 			case "preload":
 			case "preloadasync":
 			case "promptpurchase":
+			case "promptproductpurchase":
 			case "promptgamepasspurchase": return Method((_, _) => Dynamic.Nil, key);
 			case "userownsgamepassasync":
 			case "playerownsasset":

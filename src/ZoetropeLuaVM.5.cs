@@ -35,6 +35,8 @@ public partial class ZoetropeLuaVM : Node
             case "rotvelocity":
             case "rotationalvelocity":
             case "angularvelocity":
+            case "p":
+            case "d":
                 StoreValue(obj, key, value);
                 UpdateActuatorValue(obj, key, value);
                 break;
@@ -218,7 +220,7 @@ public partial class ZoetropeLuaVM : Node
                 if ((object?)obj.Node is not null && obj.Node.HasMeta("olympic_size")) return MakeVector(context, VariantToVector(obj.Node.GetMeta("olympic_size")));
                 return StoredValueForContext(context, obj, key, MakeVector(context, Vector3.One));
             case "anchored":
-                return DynValue.NewBoolean(obj.Node?.HasMeta("roblox_anchored") == true && obj.Node.GetMeta("roblox_anchored").AsBool());
+                return StoredValueForContext(context, obj, key, DynValue.NewBoolean(obj.Node?.HasMeta("roblox_anchored") == true && obj.Node.GetMeta("roblox_anchored").AsBool()));
             case "cancollide":
                 // Collision defaults to true when the flag has never been set, while "anchored"
                 // defaults to false.

@@ -46,7 +46,7 @@ public partial class ZoetropeLuaVM : Node
             };
             lineEdit.FocusExited += () => {
                 obj.Values["Text"] = DynValue.NewString(lineEdit.Text);
-                FireEvent(GetEvent(obj, "FocusLost"), DynValue.True);
+                FireEvent(GetEvent(obj, "FocusLost"), DynValue.False);
                 FireChanged(obj, "Text");
             };
         }

@@ -124,6 +124,8 @@ public partial class ZoetropeLuaVM : Node {
 	if (obj.Values.TryGetValue("velocity", out var velocity)) actuator.Velocity = VectorFromDyn(velocity);
 	if (obj.Values.TryGetValue("force", out var force)) actuator.Force = VectorFromDyn(force);
 	if (obj.Values.TryGetValue("angularvelocity", out var angular)) actuator.AngularVelocity = VectorFromDyn(angular);
+	if (obj.Values.TryGetValue("p", out var power)) actuator.Power = (float)power.Number;
+	if (obj.Values.TryGetValue("d", out var damping)) actuator.Damping = (float)damping.Number;
 	if (obj.Values.TryGetValue("cframe", out var goal)) actuator.Goal = CFrameFromDyn(goal);
 	else actuator.Goal = actuator.Rest;
 	_actuators.Add(actuator);
@@ -136,6 +138,8 @@ public partial class ZoetropeLuaVM : Node {
 	else if (key.Equals("force", StringComparison.OrdinalIgnoreCase)) actuator.Force = VectorFromDyn(value);
 	else if (key.Equals("angularvelocity", StringComparison.OrdinalIgnoreCase)) actuator.AngularVelocity = VectorFromDyn(value);
 	else if (key.Equals("cframe", StringComparison.OrdinalIgnoreCase)) actuator.Goal = CFrameFromDyn(value);
+	else if (key.Equals("p", StringComparison.OrdinalIgnoreCase)) actuator.Power = (float)value.Number;
+	else if (key.Equals("d", StringComparison.OrdinalIgnoreCase)) actuator.Damping = (float)value.Number;
 	}
 
 	void ApplyActuators(float delta) {

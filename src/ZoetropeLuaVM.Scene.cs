@@ -200,7 +200,6 @@ public partial class ZoetropeLuaVM : Node
                 // objects later.
                 dragger.Values["Target"] = DynValue.NewNumber(-target.Id);
                 dragger.Values["DragOffset"] = MakeStoredVector3(VectorFromDyn(Arg(args, 1)));
-                MoveDraggedTarget(dragger, target);
             }
             // A mousedown with no target object still logs, and it uses the dragger as the
             // subject.
@@ -237,7 +236,8 @@ public partial class ZoetropeLuaVM : Node
     {
         if (target.Destroyed)
             return;
-        var position = MouseDragPosition(target) + DragOffset(dragger);
+        // The grabbed point stays under the mouse, so the part sits at the mouse less the offset.
+        var position = MouseDragPosition(target) - DragOffset(dragger);
         MoveObjectTo(target, position);
         SetValueChild(target, "LastDrag", DynValue.NewNumber(_clock));
     }

@@ -56,13 +56,23 @@ public class BootTests
     }
 
     [Fact]
-    public void CompoundAssignmentKeepsItsOperandAndTheLineNumbers()
+    public void LoadingRewritesOnlyCodeOnItsOwnLineAndKeepsTheLineNumbers()
     {
-        using var place = new Place().Script("game.ServerScriptService.Main", "local x = 5\nx += 2\nx -= 1 -- one back\nlocal t = { n = 1 }\nif x > 0 then t.n += x * 2 else t.n -= 1 end\nprint(x, t.n)\nerror('stop')").Start();
+        using var place = new Place().Script("game.ServerScriptService.Main", @"-- Note: the next line starts the count
+local x = 5
+x += 2
+x -= 1 -- one back
+local t = { n = 1 }
+if x > 0 then t.n += x * 2 else t.n -= 1 end
+local function add(a: number, b: number): number
+    return a + b
+end
+print(x, t.n, add(2, 3), ""Status: open, come in"", 'n += 2')
+error('stop')").Start();
 
         place.Run(2.5);
 
-        Assert.Equal(new[] { "6\t13" }, place.PrintedBy("game.ServerScriptService.Main"));
-        Assert.Contains(".lua:(7,", place.Rows.Last().Message);
+        Assert.Equal(new[] { "6\t13\t5\tStatus: open, come in\tn += 2" }, place.PrintedBy("game.ServerScriptService.Main"));
+        Assert.Contains(".lua:(11,", place.Rows.Last().Message);
     }
 }

@@ -64,7 +64,7 @@ gui.Panel.Visible = false");
         place.Node<LineEdit>("Note").EmitSignalFocusExited();
         place.Run(0.1);
 
-        Assert.Equal(new[] { "down", "click", "focus lost\textra cheese\ttrue", "focus lost\tno olives\ttrue" }, place.PrintedBy(Show));
+        Assert.Equal(new[] { "down", "click", "focus lost\textra cheese\ttrue", "focus lost\tno olives\tfalse" }, place.PrintedBy(Show));
         Assert.False(place.Node<Panel>("Panel").Visible);
     }
 

@@ -76,17 +76,18 @@ humanoid:UnequipTools()").Start();
     }
 
     [Fact]
-    public void ADraggerMovesItsTargetWithTheMouseUntilMouseUp()
+    public void ADraggerKeepsTheGrabbedPointUnderTheMouseUntilMouseUp()
     {
         var dough = Place.Part("game.Workspace.Dough", "Part", new Vector3(0, -2, -10));
         using var place = new Place().Script("game.ServerScriptService.Main", @"
 local dragger = Instance.new('Dragger')
 wait(0.2)
-dragger:MouseDown(workspace.Dough, Vector3.new(0, 0, 0), { workspace.Dough })
+dragger:MouseDown(workspace.Dough, Vector3.new(2, 0, 0), { workspace.Dough })
 wait(1)
 dragger:MouseUp()").Start(root => root.AddChild(dough));
         var camera = place.Node<Camera3D>("Camera");
-        Vector3 OnDoughPlane(Vector2 mouse) => camera.ProjectRayNormal(mouse) * (-2 / camera.ProjectRayNormal(mouse).Y);
+        // The point grabbed 2 script units right of the centre is 1 engine unit right of it.
+        Vector3 OnDoughPlane(Vector2 mouse) => camera.ProjectRayNormal(mouse) * (-2 / camera.ProjectRayNormal(mouse).Y) - new Vector3(1, 0, 0);
 
         place.Tree.Root.WarpMouse(new Vector2(640, 600));
         place.Run(0.5);

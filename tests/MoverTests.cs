@@ -48,15 +48,35 @@ Instance.new('BodyAngularVelocity', workspace.Cart).angularvelocity = Vector3.ne
     }
 
     [Fact]
-    public void ABodyGyroTurnsItsPartTowardItsCFrame()
+    public void ABodyGyroTurnsItsPartTowardItsCFrameAtTheGainOfItsPAndD()
     {
-        using var place = Cart(@"
-Instance.new('BodyGyro', workspace.Cart).cframe = CFrame.Angles(0, math.pi / 2, 0)", out var cart);
+        var slow = Place.Part("game.Workspace.Slow", "Part", new Vector3(10, 0, 0));
+        var late = Place.Part("game.Workspace.Late", "Part", new Vector3(20, 0, 0));
+        using var place = new Place().Script("game.ServerScriptService.Main", @"
+Instance.new('BodyGyro', workspace.Cart).cframe = CFrame.Angles(0, math.pi / 2, 0)
+local slow = Instance.new('BodyGyro', workspace.Slow)
+slow.cframe = CFrame.Angles(0, math.pi / 2, 0)
+slow.P = 3000
+slow.D = 3000
+local late = Instance.new('BodyGyro')
+late.cframe = CFrame.Angles(0, math.pi / 2, 0)
+late.P = 3000
+late.D = 3000
+late.Parent = workspace.Late").Start(root =>
+        {
+            root.AddChild(Place.Part("game.Workspace.Cart", "Part", Vector3.Zero));
+            root.AddChild(slow);
+            root.AddChild(late);
+        });
 
-        place.Run(2);
+        place.Run(1.5);
 
+        var cart = place.Node<RigidBody3D>("Cart");
         Assert.InRange(cart.Rotation.Y, Math.PI / 2 - 0.01, Math.PI / 2 + 0.01);
         Assert.Equal(Vector3.Zero, cart.AngularVelocity);
+        // A gain of 1 instead of 12 leaves the part about three quarters of the way after 1.5 s.
+        Assert.InRange(slow.Rotation.Y, 1.1, 1.3);
+        Assert.InRange(late.Rotation.Y, 1.1, 1.3);
     }
 
     [Fact]

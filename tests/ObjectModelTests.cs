@@ -20,9 +20,11 @@ public class ObjectModelTests
 local sign = Instance.new('StringValue', workspace.Shop)
 sign.Name = 'Sign'
 sign.Value = 'Open'
-print(workspace:FindFirstChild('Shop'):FindFirstChild('Sign').Value, sign.Parent:GetFullName(), game.Workspace == workspace, script.Name)");
+local box = Instance.new('Part', workspace)
+box.Anchored = true
+print(workspace:FindFirstChild('Shop'):FindFirstChild('Sign').Value, sign.Parent:GetFullName(), sign:GetFullName(), game.Workspace == workspace, script.Name, box.Anchored)");
 
-        Assert.Equal(new[] { "Open\tgame.Workspace.Shop\ttrue\tMain" }, printed);
+        Assert.Equal(new[] { "Open\tgame.Workspace.Shop\tgame.Workspace.Shop.Sign\ttrue\tMain\ttrue" }, printed);
     }
 
     [Fact]

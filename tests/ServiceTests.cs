@@ -96,6 +96,7 @@ local awarded
 points.PointsAwarded:connect(function(id, amount, total) awarded = amount .. '/' .. total end)
 points:AwardPoints(player.UserId, 5)
 points:AwardPoints(player.UserId, 2)
+market:PromptProductPurchase(player, 5678)
 wait(0.2)
 print(market:PlayerOwnsAsset(player, 123), market:UserOwnsGamePassAsync(player.UserId, 9), market:GetProductInfo(42).IsForSale, awarded)");
 
