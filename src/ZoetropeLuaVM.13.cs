@@ -375,7 +375,7 @@ public partial class ZoetropeLuaVM : Node
         source = Regex.Replace(source, @"(\bfunction\s*\([^)]*\))[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_<>?,. \t|]*", "$1");
         // Compound assignment is spelled out on the same line, so `x += 1` becomes `x = x + (1)`; the
         // operand ends at a comment, a semicolon, a closing keyword or the line's end.
-        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]""'\u0001]*)[ \t]*([+-])=[ \t]*(.*?)[ \t]*(?=--|;|\b(?:end|else|elseif)\b|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
+        source = Regex.Replace(source, @"([A-Za-z_][\w.\[\]\u0001]*)[ \t]*([+-])=[ \t]*(.*?)[ \t]*(?=--|;|\b(?:end|else|elseif)\b|$)", "$1 = $1 $2 ($3)", RegexOptions.Multiline);
         return Regex.Replace(source, @"\u0001(\d+)\u0001", match => literals[int.Parse(match.Groups[1].Value)]);
     }
 
