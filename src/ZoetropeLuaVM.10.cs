@@ -164,9 +164,10 @@ public partial class ZoetropeLuaVM : Node
     {
         RbxObject? current = target;
         int depth = 0;
-        // Checks at most five levels: the target and four ancestors. At each level direct children
-        // win over deeper descendants.
-        while (current is not null && depth < 5)
+        // Checks at most five levels: the target and four ancestors, stopping below Workspace so a
+        // dialog elsewhere in the world is not found. At each level direct children win over deeper
+        // descendants.
+        while (current is not null && !ReferenceEquals(current, _workspace) && depth < 5)
         {
             RbxObject? local = current.Children.FirstOrDefault(child => child.ClassName.Equals("Dialog", StringComparison.OrdinalIgnoreCase));
             if (local is not null) return local;

@@ -463,11 +463,14 @@ public partial class ZoetropeLuaVM : Node
 		{
 			DataType.Boolean => value.Boolean ? "true" : "false",
 			DataType.Number => value.Number.ToString(CultureInfo.InvariantCulture),
-			DataType.String => '"' + value.String.Replace("\\", "\\\\").Replace("\"", "\\\"") + '"',
+			DataType.String => '"' + JsonEscapeControls(value.String.Replace("\\", "\\\\").Replace("\"", "\\\"")) + '"',
 			DataType.Table => JsonEncodeTable(value.Table, depth),
-			_ => '"' + value.CastToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + '"'
+			_ => '"' + JsonEscapeControls(value.CastToString().Replace("\\", "\\\\").Replace("\"", "\\\"")) + '"'
 		};
 	}
+
+	// Control characters such as a newline are written as \u escapes, which JSON requires.
+	private static string JsonEscapeControls(string text) => System.Text.RegularExpressions.Regex.Replace(text, @"[\x00-\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4", CultureInfo.InvariantCulture));
 
 	private static string JsonEncodeTable(Table table, int depth)
 	{
@@ -609,7 +612,9 @@ public partial class ZoetropeLuaVM : Node
 		// basis.
 		if (origin.IsEqualApprox(target))
 			return new Transform3D(Basis.Identity, origin);
-		return new Transform3D(Basis.LookingAt(target - origin, Vector3.Up), origin);
+		// A direction straight up or down is parallel to Up, so +Z serves as the up vector there.
+		var direction = target - origin;
+		return new Transform3D(Basis.LookingAt(direction, direction.Normalized().Cross(Vector3.Up).LengthSquared() < 0.000001f ? new Vector3(0, 0, 1) : Vector3.Up), origin);
 	}
 
 	private static Vector3 VariantToVector(Variant value)

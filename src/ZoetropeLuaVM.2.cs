@@ -161,8 +161,8 @@ public partial class ZoetropeLuaVM : Node {
         _lastFrameRanActions = 0;
         foreach (var action in due.Take(8)) {
             // The action is removed before it is invoked, so an action that throws or re-schedules
-            // itself is never run twice from the same entry.
-            _timedActions.Remove(action);
+            // itself is never run twice from the same entry; one already removed is skipped.
+            if (!_timedActions.Remove(action)) continue;
             action.Action();
             _lastFrameRanActions++;
         }
@@ -305,7 +305,7 @@ public partial class ZoetropeLuaVM : Node {
         head.Node = controller;
         _localPlayer.Values["Character"] = DynValue.NewNumber(-character.Id);
         _players.Values["LocalPlayer"] = DynValue.NewNumber(-_localPlayer.Id);
-        if (fireEvents && !_localCharacterBound) {
+        if (fireEvents && controller != null && !_localCharacterBound) {
             FireEvent(GetEvent(_players, "PlayerAdded"), new[] { DynValue.NewNumber(-_localPlayer.Id) });
             FireEvent(GetEvent(_players, "ChildAdded"), new[] { DynValue.NewNumber(-_localPlayer.Id) });
             FireEvent(GetEvent(_localPlayer, "CharacterAdded"), new[] { DynValue.NewNumber(-character.Id) });

@@ -108,9 +108,9 @@ public partial class ZoetropeLuaVM : Node
     {
         string lowerName = propertyName.ToLowerInvariant();
         // This check runs before the x/y checks below. A UDim2 dictionary also has x and y keys
-        // and would otherwise become a Vector2. Position and Size are always read as UDim2,
-        // whatever their shape.
-        if (IsUDim2Dictionary(dictionary) || lowerName is "position" or "size")
+        // and would otherwise become a Vector2. Position and Size are read as UDim2 unless they
+        // have x, y and z keys, which make a part's Vector3.
+        if (IsUDim2Dictionary(dictionary) || (lowerName is "position" or "size" && !HasKeys(dictionary, "x", "y", "z")))
             return MakeStoredUDim2(UDim2FromDictionary(dictionary));
         // Lower-case keys win over upper-case ones, and a missing channel defaults to 1. For
         // example, {r = 0.5} gives (0.5, 1, 1). Alpha is always 1.

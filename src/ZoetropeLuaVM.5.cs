@@ -509,7 +509,7 @@ public partial class ZoetropeLuaVM : Node
         mt.Set("__tostring", Callback((_, args) =>
         {
             Vector3 v = VectorFromDyn(Arg(args, 0));
-            return DynValue.NewString($"{v.X}, {v.Y}, {v.Z}");
+            return DynValue.NewString(string.Create(CultureInfo.InvariantCulture, $"{v.X}, {v.Y}, {v.Z}"));
         }, "Vector3.__tostring"));
         return mt;
     }

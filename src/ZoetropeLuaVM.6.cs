@@ -70,7 +70,7 @@ public partial class ZoetropeLuaVM : Node
         metatable.Set("__tostring", Callback((_, args) =>
         {
             var value = Vector2FromDyn(Arg(args, 0));
-            return DynValue.NewString($"{value.X}, {value.Y}");
+            return DynValue.NewString(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{value.X}, {value.Y}"));
         }, "Vector2.__tostring"));
         return metatable;
     }

@@ -105,6 +105,7 @@ public partial class ZoetropeLuaVM : Node
 		connection.Set("disconnect", Method((context, args) =>
 		{
 			handler.Connected = false;
+			rbxEvent.Handlers.Remove(handler);
 			return DynValue.Nil;
 		}, "RBXScriptConnection.disconnect"));
 		connection.Set("Disconnect", connection.Get("disconnect"));
@@ -134,7 +135,7 @@ public partial class ZoetropeLuaVM : Node
 
 		if (ReferenceEquals(rbxEvent.Owner, _players) && (rbxEvent.Name.Equals("PlayerAdded", StringComparison.OrdinalIgnoreCase) || rbxEvent.Name.Equals("ChildAdded", StringComparison.OrdinalIgnoreCase)))
 		{
-			ScheduleEventHandler(handler, new[] { DynValue.NewNumber(-_localPlayer.Id) }, 1.0 / 30.0);
+			ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-_localPlayer.Id) }), 1.0 / 30.0);
 			_lateLocalPlayerReplays++;
 			RequestReportWrite();
 		}
@@ -143,7 +144,7 @@ public partial class ZoetropeLuaVM : Node
 			var character = ExistingObjectByPath("game.Players.LocalPlayer.Character");
 			if (character != null)
 			{
-				ScheduleEventHandler(handler, new[] { DynValue.NewNumber(-character.Id) }, 1.0 / 30.0);
+				ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-character.Id) }), 1.0 / 30.0);
 				_lateLocalPlayerReplays++;
 				RequestReportWrite();
 			}
@@ -182,8 +183,9 @@ public partial class ZoetropeLuaVM : Node
 	/// <summary>
 	/// Returns the touching body as an object reference (-Id). The local character always maps to
 	/// HumanoidRootPart, and touching a Seat or VehicleSeat also seats the player. Other nodes
-	/// resolve through their roblox_path meta, or become a new object, and are attached under the
-	/// touched object when they have no parent.
+	/// resolve through their roblox_path meta, else reuse the object already made for them under the
+	/// touched object, or become a new object, and are attached under the touched object when they
+	/// have no parent.
 	/// </summary>
 	private DynValue WrapNodeForHandlers(Node node, RbxObject fallbackParent)
 	{
@@ -198,7 +200,7 @@ public partial class ZoetropeLuaVM : Node
 			return DynValue.NewNumber(-character.Id);
 		}
 		var path = node.HasMeta("roblox_path") ? node.GetMeta("roblox_path").AsString() : "";
-		var obj = path == "" ? NewObject(node.Name, node.GetClass()) : ResolvePath(path, node.GetClass());
+		var obj = path == "" ? fallbackParent.Children.FirstOrDefault(child => child.Node == node) ?? NewObject(node.Name, node.GetClass()) : ResolvePath(path, node.GetClass());
 		obj.Node = node;
 		if (obj.Parent == null)
 			SetParent(obj, fallbackParent, materialize: false);

@@ -63,4 +63,17 @@ end").Start();
 
         Assert.Equal(new[] { "2\t2\t6", "2\t2\t6" }, place.PrintedBy("game.ServerScriptService.Main"));
     }
+
+    [Fact]
+    public void AHandlerConnectedAfterStartGetsThePlayerAndTheCharacter()
+    {
+        using var place = new Place().Script("game.ServerScriptService.Main", @"
+wait(0.5)
+local players = game:GetService('Players')
+players.PlayerAdded:connect(function(player) print(player.Name) end)
+players.LocalPlayer.CharacterAdded:connect(function(character) print(character.Name) end)").Start();
+        place.Run(1);
+
+        Assert.Equal(new[] { "Character", "LocalPlayer" }, place.PrintedBy("game.ServerScriptService.Main"));
+    }
 }

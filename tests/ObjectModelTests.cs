@@ -7,7 +7,7 @@ public class ObjectModelTests
 {
     private static string[] Run(string source, double seconds = 1)
     {
-        using var place = new Place().Instance("game.Workspace.Shop", "Model").Instance("game.Workspace.Shop.Counter", "Part").Script("game.ServerScriptService.Main", source).Start();
+        using var place = new Place().Instance("game.Workspace.Shop", "Model").Instance("game.Workspace.Shop.Counter", "Part", new { Position = new { x = 1, y = 2, z = 3 }, Size = new { x = 4, y = 1, z = 2 } }).Script("game.ServerScriptService.Main", source).Start();
         place.Run(seconds);
         Assert.Equal("started", place.StatusOf("game.ServerScriptService.Main"));
         return place.PrintedBy("game.ServerScriptService.Main");
@@ -22,9 +22,10 @@ sign.Name = 'Sign'
 sign.Value = 'Open'
 local box = Instance.new('Part', workspace)
 box.Anchored = true
-print(workspace:FindFirstChild('Shop'):FindFirstChild('Sign').Value, sign.Parent:GetFullName(), sign:GetFullName(), game.Workspace == workspace, script.Name, box.Anchored)");
+print(workspace:FindFirstChild('Shop'):FindFirstChild('Sign').Value, sign.Parent:GetFullName(), sign:GetFullName(), game.Workspace == workspace, script.Name, box.Anchored)
+print(workspace.Shop.Counter.Position.Y, workspace.Shop.Counter.Size.X)");
 
-        Assert.Equal(new[] { "Open\tgame.Workspace.Shop\tgame.Workspace.Shop.Sign\ttrue\tMain\ttrue" }, printed);
+        Assert.Equal(new[] { "Open\tgame.Workspace.Shop\tgame.Workspace.Shop.Sign\ttrue\tMain\ttrue", "2\t4" }, printed);
     }
 
     [Fact]

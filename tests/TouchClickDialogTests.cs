@@ -39,11 +39,13 @@ print(table.concat(hits, ','), game.Players.LocalPlayer.Character.Humanoid.Sit, 
     public void OtherBodiesAreMutedForTheFirstTwelveSecondsAndUnknownPathsAreRefused()
     {
         var crate = Place.Part("game.Workspace.Crate", "Part", new Vector3(0, 5, 0));
+        var ball = new RigidBody3D { Name = "Ball" };
         using var place = new Place().Script("game.ServerScriptService.Main", @"
-workspace.Pad.Touched:connect(function(hit) print(hit.Name) end)").Start(root =>
+workspace.Pad.Touched:connect(function(hit) print(hit.Name, #workspace.Pad:GetChildren()) end)").Start(root =>
         {
             root.AddChild(Place.Part("game.Workspace.Pad", "Part", new Vector3(0, 0, -10)));
             root.AddChild(crate);
+            root.AddChild(ball);
         });
         place.Run(0.3);
 
@@ -51,8 +53,12 @@ workspace.Pad.Touched:connect(function(hit) print(hit.Name) end)").Start(root =>
         place.Run(12);
         TouchArea(place, "Pad").EmitSignalBodyEntered(crate);
         place.Run(0.2);
+        TouchArea(place, "Pad").EmitSignalBodyEntered(ball);
+        place.Run(0.2);
+        TouchArea(place, "Pad").EmitSignalBodyEntered(ball);
+        place.Run(0.2);
 
-        Assert.Equal(new[] { "Crate" }, place.PrintedBy("game.ServerScriptService.Main"));
+        Assert.Equal(new[] { "Crate\t0", "Ball\t1", "Ball\t1" }, place.PrintedBy("game.ServerScriptService.Main"));
         Assert.Equal(1, place.Summary("startupTouchesMuted").AsInt64());
         Assert.False(place.Vm.TriggerTouchByPath("game.Workspace.Nothing"));
         Assert.False(place.Vm.TriggerClickByPath("game.Workspace.Nothing"));
@@ -100,7 +106,11 @@ workspace.Car.Seat.Changed:connect(function(property) if property == 'Occupant' 
         .Instance("game.Workspace.Chef.Dialog.Bye", "DialogChoice", new { UserDialog = "Nothing, bye" })
         .Script("game.ServerScriptService.Main", @"
 workspace.Chef.Dialog.DialogChoiceSelected:connect(function(player, choice) print(player.Name .. ' chose ' .. choice.Name) end)")
-        .Start(root => root.AddChild(Place.Part("game.Workspace.Chef", "Part", new Vector3(0, 0, -10))));
+        .Start(root =>
+        {
+            root.AddChild(Place.Part("game.Workspace.Chef", "Part", new Vector3(0, 0, -10)));
+            root.AddChild(Place.Part("game.Workspace.Oven", "Part", new Vector3(5, 0, -10)));
+        });
 
     [Fact]
     public void ADialogListsItsChoicesAndPressingOneFiresDialogChoiceSelected()
@@ -108,6 +118,9 @@ workspace.Chef.Dialog.DialogChoiceSelected:connect(function(player, choice) prin
         using var place = DialogPlace();
         place.Run(0.3);
 
+        Assert.True(place.Vm.TriggerClickByPath("game.Workspace.Oven"));
+        place.Frames(1);
+        Assert.DoesNotContain(place.Nodes().OfType<Panel>(), shown => shown.Name == "ZoetropeDialogPanel" && shown.Visible);
         Assert.True(place.Vm.TriggerClickByPath("game.Workspace.Chef"));
         place.Frames(1);
         var panel = place.Node<Panel>("ZoetropeDialogPanel");
