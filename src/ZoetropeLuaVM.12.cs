@@ -463,14 +463,15 @@ public partial class ZoetropeLuaVM : Node
 		{
 			DataType.Boolean => value.Boolean ? "true" : "false",
 			DataType.Number => value.Number.ToString(CultureInfo.InvariantCulture),
-			DataType.String => '"' + JsonEscapeControls(value.String.Replace("\\", "\\\\").Replace("\"", "\\\"")) + '"',
+			DataType.String => JsonQuote(value.String),
 			DataType.Table => JsonEncodeTable(value.Table, depth),
-			_ => '"' + JsonEscapeControls(value.CastToString().Replace("\\", "\\\\").Replace("\"", "\\\"")) + '"'
+			_ => JsonQuote(value.CastToString())
 		};
 	}
 
-	// Control characters such as a newline are written as \u escapes, which JSON requires.
-	private static string JsonEscapeControls(string text) => System.Text.RegularExpressions.Regex.Replace(text, @"[\x00-\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4", CultureInfo.InvariantCulture));
+	// Backslashes and quotes are escaped, and control characters such as a newline are written as
+	// \u escapes, which JSON requires.
+	private static string JsonQuote(string text) => '"' + System.Text.RegularExpressions.Regex.Replace(text.Replace("\\", "\\\\").Replace("\"", "\\\""), @"[\x00-\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4", CultureInfo.InvariantCulture)) + '"';
 
 	private static string JsonEncodeTable(Table table, int depth)
 	{
