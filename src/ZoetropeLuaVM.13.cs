@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Godot;
 using MoonSharp.Interpreter;
-using DynArray = MoonSharp.Interpreter.DynValue;
 using GodotDictionary = Godot.Collections.Dictionary;
 using GodotArray = Godot.Collections.Array;
 using Environment = System.Environment;
@@ -63,7 +62,7 @@ public partial class ZoetropeLuaVM : Node
     /// Marker checks run in a fixed order, so a table carrying several markers reports the first
     /// match. The vector shapes win over all tagged types.
     /// </summary>
-    private static string TypeOf(DynArray? value)
+    private static string TypeOf(DynValue? value)
     {
         if (value is null)
         {
@@ -312,20 +311,20 @@ public partial class ZoetropeLuaVM : Node
         return "";
     }
 
-    private static DynArray Callback(Func<ScriptExecutionContext, CallbackArguments, DynArray> function, string name) => DynArray.NewCallback(function, name);
+    private static DynValue Callback(Func<ScriptExecutionContext, CallbackArguments, DynValue> function, string name) => DynValue.NewCallback(function, name);
 
     /// <summary>
     /// The call is built for colon syntax: SkipMethodCall drops the self argument, so index 0 in
     /// `function` is the first explicit argument.
     /// </summary>
-    private static DynArray Method(Func<ScriptExecutionContext, CallbackArguments, DynArray> function, string name) =>
+    private static DynValue Method(Func<ScriptExecutionContext, CallbackArguments, DynValue> function, string name) =>
         Callback((context, args) => function(context, args.SkipMethodCall()), name);
 
     /// <summary>
     /// Indices outside the supplied arguments read as nil rather than throwing, which matches Lua's
     /// behaviour for missing arguments.
     /// </summary>
-    private static DynArray Arg(CallbackArguments args, int index) => index >= 0 && index < args.Count ? args.RawGet(index, false) : DynArray.Nil;
+    private static DynValue Arg(CallbackArguments args, int index) => index >= 0 && index < args.Count ? args.RawGet(index, false) : DynValue.Nil;
     /// <summary>
     /// Nil falls back, but any other type is coerced with CastToString, so a number argument
     /// arrives as its text.
@@ -339,12 +338,12 @@ public partial class ZoetropeLuaVM : Node
     /// A divisor within 1e-7 of zero is held at 1e-7 with its sign, so dividing a vector by zero never
     /// yields infinity; a non-number divisor counts as 1.
     /// </summary>
-    private static float VectorDivisor(DynArray value)
+    private static float VectorDivisor(DynValue value)
     {
         var divisor = value.Type == DataType.Number ? value.Number : 1.0;
         return (float)(Math.Abs(divisor) < 0.0000001 ? Math.CopySign(0.0000001, divisor) : divisor);
     }
-    private static bool IsFunction(DynArray value) => value.Type == DataType.Function || value.Type == DataType.ClrFunction;
+    private static bool IsFunction(DynValue value) => value.Type == DataType.Function || value.Type == DataType.ClrFunction;
 
     private static string PreprocessLuau(string source)
     {

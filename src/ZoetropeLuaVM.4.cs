@@ -4,7 +4,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using Dynamic = MoonSharp.Interpreter.DynValue;
 
 public partial class ZoetropeLuaVM : Node
 {
@@ -17,7 +16,7 @@ public partial class ZoetropeLuaVM : Node
 	{
 		// A destroyed object exposes nothing, so every member read on it yields nil instead of a
 		// stale child or method.
-		if (obj.Destroyed) return Dynamic.Nil;
+		if (obj.Destroyed) return DynValue.Nil;
 		// Only the lowercase spelling "name" checks for a child first, so a child called "name"
 		// wins over the property while "Name" still returns the object's name.
 		if (key.Equals("name", StringComparison.Ordinal))
@@ -28,8 +27,8 @@ public partial class ZoetropeLuaVM : Node
 
 		switch (key.ToLowerInvariant())
 		{
-			case "name": return Dynamic.NewString(obj.Name);
-			case "classname": return Dynamic.NewString(obj.ClassName);
+			case "name": return DynValue.NewString(obj.Name);
+			case "classname": return DynValue.NewString(obj.ClassName);
 			case "parent": return WrapObject(context, obj.Parent ?? InferredParentFromPath(obj));
 			case "findfirstchild":
 			case "findfirstchildofclass":
@@ -53,10 +52,10 @@ public partial class ZoetropeLuaVM : Node
 			case "getchildren":
 			case "children": return Method((_, _) => MakeObjectArray(context, obj.Children), key);
 			case "getdescendants": return Method((_, _) => MakeObjectArray(context, Descendants(obj)), key);
-			case "isa": return Method((_, args) => Dynamic.NewBoolean(IsA(obj, StringArg(args, 0))), key);
+			case "isa": return Method((_, args) => DynValue.NewBoolean(IsA(obj, StringArg(args, 0))), key);
 			case "clone": return Method((_, _) => WrapObject(context, CloneObject(obj)), key);
 			case "destroy":
-			case "remove": return Method((_, _) => { DestroyObject(obj); return Dynamic.Nil; }, key);
+			case "remove": return Method((_, _) => { DestroyObject(obj); return DynValue.Nil; }, key);
 			case "clear":
 			case "clearallchildren":
 				return Method((_, _) =>
@@ -64,17 +63,17 @@ public partial class ZoetropeLuaVM : Node
 					// Copies the child list first because destroying a child changes the
 					// collection being iterated.
 					foreach (var child in obj.Children.ToArray()) DestroyObject(child);
-					return Dynamic.Nil;
+					return DynValue.Nil;
 				}, key);
 			// Objects made or cloned during play have no path and report the path of their parents.
-			case "getfullname": return Method((_, _) => Dynamic.NewString(obj.Path == "" ? CurrentObjectPath(obj) : obj.Path), key);
-			case "isdescendantof": return Method((_, args) => Dynamic.NewBoolean(IsDescendantOf(obj, ObjectArg(args, 0))), key);
+			case "getfullname": return Method((_, _) => DynValue.NewString(obj.Path == "" ? CurrentObjectPath(obj) : obj.Path), key);
+			case "isdescendantof": return Method((_, args) => DynValue.NewBoolean(IsDescendantOf(obj, ObjectArg(args, 0))), key);
 			// Reuses the descendant check with the arguments swapped: A is an ancestor of B
 			// exactly when B is a descendant of A.
-			case "isancestorof": return Method((_, args) => Dynamic.NewBoolean(IsDescendantOf(ObjectArg(args, 0), obj)), key);
-			case "getmass": return Method((_, _) => Dynamic.NewNumber(EstimatedMass(obj)), key);
+			case "isancestorof": return Method((_, args) => DynValue.NewBoolean(IsDescendantOf(ObjectArg(args, 0), obj)), key);
+			case "getmass": return Method((_, _) => DynValue.NewNumber(EstimatedMass(obj)), key);
 			case "breakjoints":
-			case "makejoints": return Method((_, _) => Dynamic.Nil, key);
+			case "makejoints": return Method((_, _) => DynValue.Nil, key);
 			case "moveto":
 				return Method((_, args) =>
 				{
@@ -83,11 +82,11 @@ public partial class ZoetropeLuaVM : Node
 					if (obj.ClassName.Equals("Humanoid", StringComparison.OrdinalIgnoreCase))
 						return CallHumanoidMethod(context, obj, key, args);
 					MoveObjectTo(obj, VectorFromDyn(Arg(args, 0)));
-					return Dynamic.Nil;
+					return DynValue.Nil;
 				}, key);
 			case "pivotto":
 			case "setprimarypartcframe":
-				return Method((_, args) => { SetCFrame(obj, CFrameFromDyn(Arg(args, 0))); return Dynamic.Nil; }, key);
+				return Method((_, args) => { SetCFrame(obj, CFrameFromDyn(Arg(args, 0))); return DynValue.Nil; }, key);
 			case "getpivot":
 			case "getmodelcframe":
 				return Method((_, _) => GetNodeProperty(context, obj, "CFrame"), key);
@@ -100,9 +99,9 @@ public partial class ZoetropeLuaVM : Node
 			// is none.
 			case "getchildrenplayers": return Method((_, _) => MakeObjectArray(context, _localPlayer == null ? Array.Empty<RbxObject>() : new[] { _localPlayer }), key);
 			case "getmouse": return Method((_, _) => WrapObject(context, _mouse), key);
-			case "distancefromcharacter": return Method((_, args) => Dynamic.NewNumber(DistanceFromCharacter(obj, VectorFromDyn(Arg(args, 0)))), key);
-			case "additem": return Method((_, args) => { var item = ObjectArg(args, 0); var delay = NumberArg(args, 1); ScheduleDestroy(item, delay); return Dynamic.Nil; }, key);
-			case "takedamage": return Method((_, args) => { TakeDamage(obj, NumberArg(args, 0)); return Dynamic.Nil; }, key);
+			case "distancefromcharacter": return Method((_, args) => DynValue.NewNumber(DistanceFromCharacter(obj, VectorFromDyn(Arg(args, 0)))), key);
+			case "additem": return Method((_, args) => { var item = ObjectArg(args, 0); var delay = NumberArg(args, 1); ScheduleDestroy(item, delay); return DynValue.Nil; }, key);
+			case "takedamage": return Method((_, args) => { TakeDamage(obj, NumberArg(args, 0)); return DynValue.Nil; }, key);
 			case "changestate":
 			case "setstateenabled":
 			case "loadanimation":
@@ -121,11 +120,11 @@ public partial class ZoetropeLuaVM : Node
 			case "invokeserver": return Method((_, args) => InvokeRemoteFunction(context, obj, "OnServerInvoke", true, args), key);
 			case "invokeclient": return Method((_, args) => InvokeRemoteFunction(context, obj, "OnClientInvoke", false, args), key);
 			case "invoke": return Method((_, args) => InvokeRemoteFunction(context, obj, obj.ClassName.Equals("BindableFunction", StringComparison.OrdinalIgnoreCase) ? "OnInvoke" : "OnServerInvoke", false, args), key);
-			case "fireserver": return Method((_, args) => { FireRemoteEvent(obj, "OnServerEvent", true, args); return Dynamic.Nil; }, key);
+			case "fireserver": return Method((_, args) => { FireRemoteEvent(obj, "OnServerEvent", true, args); return DynValue.Nil; }, key);
 			// The trailing 1 is passed only for FireClient, which also takes a target player as
 			// its first argument.
-			case "fireclient": return Method((_, args) => { FireRemoteEvent(obj, "OnClientEvent", false, args, 1); return Dynamic.Nil; }, key);
-			case "fireallclients": return Method((_, args) => { FireRemoteEvent(obj, "OnClientEvent", false, args); return Dynamic.Nil; }, key);
+			case "fireclient": return Method((_, args) => { FireRemoteEvent(obj, "OnClientEvent", false, args, 1); return DynValue.Nil; }, key);
+			case "fireallclients": return Method((_, args) => { FireRemoteEvent(obj, "OnClientEvent", false, args); return DynValue.Nil; }, key);
 			case "fire":
 				// On objects that are not events, "Fire" is read as a child name, and a child is
 				// resolved through the path when none exists yet.
@@ -136,14 +135,14 @@ public partial class ZoetropeLuaVM : Node
 					var child = FindChild(obj, key) ?? ResolvePath($"{(obj.Path == "" ? obj.Name : obj.Path)}.{key}", "Fire");
 					return WrapObject(context, child);
 				}
-				return Method((_, args) => { FireRemoteEvent(obj, obj.ClassName.Equals("BindableEvent", StringComparison.OrdinalIgnoreCase) ? "Event" : "OnClientEvent", false, args); return Dynamic.Nil; }, key);
+				return Method((_, args) => { FireRemoteEvent(obj, obj.ClassName.Equals("BindableEvent", StringComparison.OrdinalIgnoreCase) ? "Event" : "OnClientEvent", false, args); return DynValue.Nil; }, key);
 			case "chat": return Method((_, args) => HandleChat(context, obj, args), key);
 			case "filterstringforbroadcast":
 			// Filtering returns the input string unchanged.
-			case "filterstringforplayer": return Method((_, args) => Dynamic.NewString(StringArg(args, 0)), key);
+			case "filterstringforplayer": return Method((_, args) => DynValue.NewString(StringArg(args, 0)), key);
 			case "setcoreguienabled":
-			case "setcore": return Method((_, _) => Dynamic.Nil, key);
-			case "getcore": return Method((_, _) => Dynamic.True, key);
+			case "setcore": return Method((_, _) => DynValue.Nil, key);
+			case "getcore": return Method((_, _) => DynValue.True, key);
 			case "tweenposition": return Method((_, args) => TweenGuiValue(context, obj, key, "Position", Arg(args, 0), args), key);
 			case "tweensize": return Method((_, args) => TweenGuiValue(context, obj, key, "Size", Arg(args, 0), args), key);
 			case "tweensizeandposition":
@@ -153,16 +152,16 @@ public partial class ZoetropeLuaVM : Node
 					// The size and position are applied immediately, then the completion callback
 					// is scheduled.
 					ScheduleLastCallback(context, obj, key, args);
-					return Dynamic.True;
+					return DynValue.True;
 				}, key);
 			case "preload":
 			case "preloadasync":
 			case "promptpurchase":
 			case "promptproductpurchase":
-			case "promptgamepasspurchase": return Method((_, _) => Dynamic.Nil, key);
+			case "promptgamepasspurchase": return Method((_, _) => DynValue.Nil, key);
 			case "userownsgamepassasync":
 			case "playerownsasset":
-			case "playerownsassetid": return Method((_, _) => Dynamic.False, key);
+			case "playerownsassetid": return Method((_, _) => DynValue.False, key);
 			case "getproductinfo": return Method((_, args) => MakeProductInfo(context, Arg(args, 0)), key);
 			case "loadasset": return Method((_, args) => WrapObject(context, MakeAssetPlaceholder(Arg(args, 0))), key);
 			case "getglobaldatastore": return Method((_, _) => WrapObject(context, EnsureDataStore("GlobalDataStore")), key);
@@ -173,9 +172,9 @@ public partial class ZoetropeLuaVM : Node
 			case "updateasync": return Method((_, args) => DataStoreUpdate(context, obj, args), key);
 			case "removeasync": return Method((_, args) => DataStoreRemove(obj, args), key);
 			case "incrementasync": return Method((_, args) => DataStoreIncrement(context, obj, args), key);
-			case "getawardablepoints": return Method((_, _) => Dynamic.NewNumber(1000), key);
+			case "getawardablepoints": return Method((_, _) => DynValue.NewNumber(1000), key);
 			case "awardpoints": return Method((_, args) => AwardPoints(obj, args), key);
-			case "loadcharacter": return Method((_, _) => { RespawnLocalPlayer(); return Dynamic.Nil; }, key);
+			case "loadcharacter": return Method((_, _) => { RespawnLocalPlayer(); return DynValue.Nil; }, key);
 			case "kick":
 				// On a Player, Kick is a no-op method. On other objects an existing child named
 				// like the key is returned first.
@@ -184,12 +183,12 @@ public partial class ZoetropeLuaVM : Node
 					var child = FindChild(obj, key);
 					if (child != null) return WrapObject(context, child);
 				}
-				return Method((_, _) => Dynamic.Nil, key);
-			case "isingroup": return Method((_, _) => Dynamic.False, key);
-			case "getrankingroup": return Method((_, _) => Dynamic.NewNumber(0), key);
-			case "getroleingroup": return Method((_, _) => Dynamic.NewString("Guest"), key);
+				return Method((_, _) => DynValue.Nil, key);
+			case "isingroup": return Method((_, _) => DynValue.False, key);
+			case "getrankingroup": return Method((_, _) => DynValue.NewNumber(0), key);
+			case "getroleingroup": return Method((_, _) => DynValue.NewString("Guest"), key);
 			case "jsonencode":
-			case "encodejson": return Method((_, args) => Dynamic.NewString(JsonEncodeDyn(Arg(args, 0), 0)), key);
+			case "encodejson": return Method((_, args) => DynValue.NewString(JsonEncodeDyn(Arg(args, 0), 0)), key);
 			case "jsondecode":
 			case "decodejson": return Method((_, args) => JsonDecodeDyn(context, StringArg(args, 0)), key);
 			case "interpolate": return Method((_, args) => InterpolateCamera(obj, args), key);
@@ -201,7 +200,7 @@ public partial class ZoetropeLuaVM : Node
 				{
 					var child = FindChild(obj, key);
 					if (child != null) return WrapObject(context, child);
-					return Method((_, _) => Dynamic.Nil, key);
+					return Method((_, _) => DynValue.Nil, key);
 				}
 		}
 
@@ -236,6 +235,6 @@ public partial class ZoetropeLuaVM : Node
 		// Stored values are cloned for the calling context, so one script's reads are not shared
 		// with another's.
 		if (obj.Values.TryGetValue(key, out var value)) return CloneDynValueForContext(context, value);
-		return Dynamic.Nil;
+		return DynValue.Nil;
 	}
 }

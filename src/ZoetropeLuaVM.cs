@@ -9,8 +9,6 @@ using System.IO;
 using System.Linq;
 using Array = Godot.Collections.Array;
 using Dictionary = Godot.Collections.Dictionary;
-using DynArray = MoonSharp.Interpreter.DynValue;
-using GodotNode = Godot.Node;
 
 [ScriptPath("res://scripts/ZoetropeLuaVM.cs")]
 public partial class ZoetropeLuaVM : Node
@@ -146,7 +144,7 @@ public partial class ZoetropeLuaVM : Node
             // later fires back instead of causing a burst of catch-up fires.
             _nextRenderSteppedAt = _clock + RenderSteppedIntervalSeconds;
             _renderSteppedFires++;
-            FireEvent(GetEvent(_runService, "RenderStepped"), DynArray.NewNumber(renderStep));
+            FireEvent(GetEvent(_runService, "RenderStepped"), DynValue.NewNumber(renderStep));
             _lastFrameRenderEventMs = ElapsedMs(eventStopwatch);
         }
         var vmResumeStopwatch = Stopwatch.GetTimestamp();
@@ -193,8 +191,8 @@ public partial class ZoetropeLuaVM : Node
             _physicsRunServiceFires++;
             // Stepped receives (elapsed time, step) and Heartbeat receives only the step, both
             // from the same throttled tick.
-            FireEvent(GetEvent(_runService, "Stepped"), DynArray.NewNumber(_clock), DynArray.NewNumber(physicsStep));
-            FireEvent(GetEvent(_runService, "Heartbeat"), DynArray.NewNumber(physicsStep));
+            FireEvent(GetEvent(_runService, "Stepped"), DynValue.NewNumber(_clock), DynValue.NewNumber(physicsStep));
+            FireEvent(GetEvent(_runService, "Heartbeat"), DynValue.NewNumber(physicsStep));
             _lastFramePhysicsEventsMs = ElapsedMs(eventStopwatch);
         }
         _lastFramePhysicsProcessMs = ElapsedMs(frameStopwatch);
@@ -218,7 +216,7 @@ public partial class ZoetropeLuaVM : Node
         {
             // Key repeat is kept out of the script key events, but vehicle input still sees every
             // key event, repeats included.
-            if (!key.Echo) FireEvent(GetEvent(_mouse, key.Pressed ? "KeyDown" : "KeyUp"), DynArray.NewString(MouseKeyName(key)));
+            if (!key.Echo) FireEvent(GetEvent(_mouse, key.Pressed ? "KeyDown" : "KeyUp"), DynValue.NewString(MouseKeyName(key)));
             HandleVehicleKey(key);
         }
     }
@@ -318,7 +316,7 @@ public partial class ZoetropeLuaVM : Node
         // An empty hit path defaults to the local player's character root part.
         var hit = hitPath == "" ? ResolvePath("game.Players.LocalPlayer.Character.HumanoidRootPart", "Part") : ExistingObjectByPath(hitPath);
         if (hit == null) return false;
-        FireEvent(GetEvent(touched, "Touched"), DynArray.NewNumber(-hit.Id));
+        FireEvent(GetEvent(touched, "Touched"), DynValue.NewNumber(-hit.Id));
         LogInteraction("touch", touched, hit);
         return true;
     }
@@ -481,7 +479,7 @@ public partial class ZoetropeLuaVM : Node
         environment.MetaTable = new Table(engine);
         // Reads of names missing from the script's own table fall through to the engine globals.
         // Writes stay in this per-script environment.
-        environment.MetaTable.Set("__index", DynArray.NewTable(engine.Globals));
+        environment.MetaTable.Set("__index", DynValue.NewTable(engine.Globals));
         var context = new ScriptContext
         {
             Engine = engine,
@@ -494,7 +492,7 @@ public partial class ZoetropeLuaVM : Node
         environment.Set("Game", WrapObject(context, _game));
         environment.Set("workspace", WrapObject(context, _workspace));
         environment.Set("Workspace", WrapObject(context, _workspace));
-        environment.Set("_G", DynArray.NewTable(MakeGlobalTable(context)));
+        environment.Set("_G", DynValue.NewTable(MakeGlobalTable(context)));
         // Without a script object, one is resolved from the instance path so `script` is never
         // left unset.
         environment.Set("script", WrapObject(context, scriptObject ?? ResolvePath(instancePath, "Instance")));
@@ -502,7 +500,7 @@ public partial class ZoetropeLuaVM : Node
         {
             var seconds = NumberArg(args, 0, MinSchedulerYieldSeconds);
             // Every wait yields at least 1/30 s, including wait() and wait(0).
-            return DynArray.NewYieldReq(new[] { DynArray.NewNumber(Math.Max(MinSchedulerYieldSeconds, seconds)) });
+            return DynValue.NewYieldReq(new[] { DynValue.NewNumber(Math.Max(MinSchedulerYieldSeconds, seconds)) });
         }, "wait");
         environment.Set("wait", wait);
         environment.Set("Wait", wait);
@@ -512,7 +510,7 @@ public partial class ZoetropeLuaVM : Node
             // The spawned function starts paced through this context's slots. The caller also
             // yields one minimum slice.
             if (IsFunction(function)) SchedulePaced(context, function, instancePath + ":spawn", MinSchedulerYieldSeconds);
-            return DynArray.NewYieldReq(new[] { DynArray.NewNumber(MinSchedulerYieldSeconds) });
+            return DynValue.NewYieldReq(new[] { DynValue.NewNumber(MinSchedulerYieldSeconds) });
         }, "spawn");
         environment.Set("spawn", spawn);
         environment.Set("Spawn", spawn);
@@ -522,39 +520,39 @@ public partial class ZoetropeLuaVM : Node
             var function = Arg(args, 1);
             // Short or zero delays are raised to the minimum yield before pacing.
             if (IsFunction(function)) SchedulePaced(context, function, instancePath + ":delay", Math.Max(MinSchedulerYieldSeconds, seconds));
-            return DynArray.NewYieldReq(new[] { DynArray.NewNumber(MinSchedulerYieldSeconds) });
+            return DynValue.NewYieldReq(new[] { DynValue.NewNumber(MinSchedulerYieldSeconds) });
         }, "delay");
         environment.Set("delay", delay);
         environment.Set("Delay", delay);
         // tick and time both return the VM clock, which counts seconds since this node began
         // processing, not wall time.
-        environment.Set("tick", Callback((_, _) => DynArray.NewNumber(_clock), "tick"));
-        environment.Set("time", Callback((_, _) => DynArray.NewNumber(_clock), "time"));
-        environment.Set("typeof", Callback((_, args) => DynArray.NewString(TypeOf(Arg(args, 0))), "typeof"));
+        environment.Set("tick", Callback((_, _) => DynValue.NewNumber(_clock), "tick"));
+        environment.Set("time", Callback((_, _) => DynValue.NewNumber(_clock), "time"));
+        environment.Set("typeof", Callback((_, args) => DynValue.NewString(TypeOf(Arg(args, 0))), "typeof"));
         environment.Set("LoadLibrary", Callback((_, args) => LoadLegacyLibrary(context, StringArg(args, 0, "")), "LoadLibrary"));
-        environment.Set("BaseUrl", DynArray.NewString("https://www.roblox.com/"));
-        environment.Set("Instance", DynArray.NewTable(MakeInstanceLibrary(context)));
-        environment.Set("Vector3", DynArray.NewTable(MakeVector3Library(context)));
-        environment.Set("Vector2", DynArray.NewTable(MakeVector2Library(context)));
-        environment.Set("CFrame", DynArray.NewTable(MakeCFrameLibrary(context)));
-        environment.Set("Color3", DynArray.NewTable(MakeColor3Library(context)));
-        environment.Set("BrickColor", DynArray.NewTable(MakeBrickColorLibrary(context)));
-        environment.Set("UDim2", DynArray.NewTable(MakeUDim2Library(context)));
-        environment.Set("Enum", DynArray.NewTable(MakeEnumLibrary(context)));
+        environment.Set("BaseUrl", DynValue.NewString("https://www.roblox.com/"));
+        environment.Set("Instance", DynValue.NewTable(MakeInstanceLibrary(context)));
+        environment.Set("Vector3", DynValue.NewTable(MakeVector3Library(context)));
+        environment.Set("Vector2", DynValue.NewTable(MakeVector2Library(context)));
+        environment.Set("CFrame", DynValue.NewTable(MakeCFrameLibrary(context)));
+        environment.Set("Color3", DynValue.NewTable(MakeColor3Library(context)));
+        environment.Set("BrickColor", DynValue.NewTable(MakeBrickColorLibrary(context)));
+        environment.Set("UDim2", DynValue.NewTable(MakeUDim2Library(context)));
+        environment.Set("Enum", DynValue.NewTable(MakeEnumLibrary(context)));
         return context;
     }
 
-    private void Schedule(ScriptContext context, DynArray function, string label, double delay = 0.0, params DynArray[] args)
+    private void Schedule(ScriptContext context, DynValue function, string label, double delay = 0.0, params DynValue[] args)
     {
         ScheduleInternal(context, function, label, delay, null, args);
     }
 
-    private void SchedulePaced(ScriptContext context, DynArray function, string label, double delay = 0.0, params DynArray[] args)
+    private void SchedulePaced(ScriptContext context, DynValue function, string label, double delay = 0.0, params DynValue[] args)
     {
         ScheduleInternal(context, function, label, PaceCoroutineStart(context, delay), null, args);
     }
 
-    private void ScheduleEventHandler(EventHandler handler, DynArray[] args, double delay = 0.0)
+    private void ScheduleEventHandler(EventHandler handler, DynValue[] args, double delay = 0.0)
     {
         handler.Running = true;
         // Starting from the later of the previous slot and now, each dispatch moves the handler's
@@ -563,7 +561,7 @@ public partial class ZoetropeLuaVM : Node
         ScheduleInternal(handler.Context, handler.Function, handler.Context.InstancePath + ":" + handler.EventName, delay, handler, args);
     }
 
-    private void ScheduleInternal(ScriptContext context, DynArray function, string label, double delay, EventHandler eventHandler, DynArray[] args)
+    private void ScheduleInternal(ScriptContext context, DynValue function, string label, double delay, EventHandler eventHandler, DynValue[] args)
     {
         var coroutine = context.Engine.CreateCoroutine(function);
         // A coroutine is preempted after this many VM instructions, so a tight Lua loop cannot
