@@ -35,7 +35,7 @@ public partial class ZoetropeLuaVM : Node
             }
             // Script CFrames are in script units; the Godot camera uses half scale, so a script
             // origin of (20, 10, 0) lands at (10, 5, 0).
-            camera.GlobalTransform = ScaleTransform(next, 0.5f);
+            camera.GlobalTransform = ScaleTransform(next, StudScale);
         }
         else if (key.Equals("Focus", StringComparison.OrdinalIgnoreCase))
         {
@@ -44,7 +44,7 @@ public partial class ZoetropeLuaVM : Node
             Transform3D current = ScaleTransform(camera.GlobalTransform, 2.0f);
             Transform3D focusTransform = CFrameFromDyn(value);
             if (current.Origin.DistanceSquaredTo(focusTransform.Origin) > 0.000001f)
-                camera.GlobalTransform = ScaleTransform(LookAtTransform(current.Origin, focusTransform.Origin), 0.5f);
+                camera.GlobalTransform = ScaleTransform(LookAtTransform(current.Origin, focusTransform.Origin), StudScale);
         }
     }
 
@@ -526,7 +526,7 @@ public partial class ZoetropeLuaVM : Node
         RbxObject humanoid = ResolvePath("game.Players.LocalPlayer.Character.Humanoid", "Humanoid");
         // The scene uses half the script's units: a script position of (10, 4, 0) becomes (5, 2,
         // 0) here; MoveObjectTo below is given the script position.
-        Vector3 godotPosition = robloxPosition * 0.5f;
+        Vector3 godotPosition = robloxPosition * StudScale;
         Node? sourceNode = character.Node ?? humanoid.Node;
         // A node that provides vm_teleport_to moves itself; otherwise the model is moved directly.
         if (sourceNode is not null && GodotObject.IsInstanceValid(sourceNode) && sourceNode.HasMethod("vm_teleport_to"))

@@ -114,7 +114,7 @@ public partial class ZoetropeLuaVM
         if (!(root?.Node is Node3D node)) return 0;
         // Node positions are divided by 0.5 to turn engine units back into script units, so 1
         // engine unit reads as 2 units before the distance is taken.
-        Vector3 actual = node.GlobalPosition / 0.5f;
+        Vector3 actual = node.GlobalPosition / StudScale;
         return (actual - robloxPoint).Length();
     }
 
@@ -133,7 +133,7 @@ public partial class ZoetropeLuaVM
         var mouse = GetViewport().GetMousePosition();
         // The ray origin is scaled into script units like positions elsewhere, while the direction
         // stays a unit vector.
-        Vector3 origin = camera.ProjectRayOrigin(mouse) / 0.5f;
+        Vector3 origin = camera.ProjectRayOrigin(mouse) / StudScale;
         Vector3 normal = camera.ProjectRayNormal(mouse);
         table.Set("Origin", MakeVector(context, origin));
         table.Set("Direction", MakeVector(context, normal));

@@ -39,7 +39,7 @@ public partial class ZoetropeLuaVM : Node
 		// Script units are half-scale in the scene: a velocity of (10, 0, 4) becomes (5, 0, 2).
 		// Anchored parts that are neither rigid nor character bodies are treated as conveyor belts
 		// and keep the unscaled value.
-		var scaledVelocity = velocity * 0.5f;
+		var scaledVelocity = velocity * StudScale;
 		if (obj.Node is RigidBody3D body)
 			body.LinearVelocity = scaledVelocity;
 		else if (obj.Node is CharacterBody3D character)
@@ -87,7 +87,7 @@ public partial class ZoetropeLuaVM : Node
 
 			// Stored Velocity is in script units, so it is halved here just as SetVelocity halves
 			// it before applying.
-			var velocity = VectorFromDyn(velocityValue) * 0.5f;
+			var velocity = VectorFromDyn(velocityValue) * StudScale;
 			if (velocity.LengthSquared() < 0.0001f)
 				continue;
 
@@ -135,7 +135,7 @@ public partial class ZoetropeLuaVM : Node
 		if (obj.Node is Node3D node)
 		{
 			// Only the origin is halved; rotation and scale of the basis pass through unchanged.
-			node.GlobalTransform = ScaleTransform(transform, 0.5f);
+			node.GlobalTransform = ScaleTransform(transform, StudScale);
 			return;
 		}
 
@@ -144,7 +144,7 @@ public partial class ZoetropeLuaVM : Node
 		var rootPart = FindChild(obj, "HumanoidRootPart") ?? FindChild(obj, "Torso") ??
 			obj.Children.FirstOrDefault(child => child.Node is Node3D);
 		if (rootPart?.Node is Node3D targetPart)
-			targetPart.GlobalTransform = ScaleTransform(transform, 0.5f);
+			targetPart.GlobalTransform = ScaleTransform(transform, StudScale);
 	}
 
 	private static void SetPartSize(RbxObject obj, Vector3 size)
@@ -160,7 +160,7 @@ public partial class ZoetropeLuaVM : Node
 		// The clamped script-unit size is kept so touch areas and mass estimates can read it back
 		// later.
 		node.SetMeta("olympic_size", safeSize);
-		var worldSize = safeSize * 0.5f;
+		var worldSize = safeSize * StudScale;
 		foreach (var mesh in FindMeshes(node))
 			ResizeMesh(mesh, worldSize);
 		foreach (var collision in DescendantNodes(node).OfType<CollisionShape3D>())
@@ -336,7 +336,7 @@ public partial class ZoetropeLuaVM : Node
 			if (size.LengthSquared() > 0.0001f)
 			{
 				// Keep the detector slightly larger than the part.
-				var detectorSize = size * 0.5f;
+				var detectorSize = size * StudScale;
 				return new Vector3(
 					Mathf.Max(0.1f, detectorSize.X + 0.05f),
 					Mathf.Max(0.1f, detectorSize.Y + 0.05f),
@@ -344,7 +344,7 @@ public partial class ZoetropeLuaVM : Node
 			}
 		}
 		// Without a stored size, or with a near-zero one, a 0.5 cube is used.
-		return Vector3.One * 0.5f;
+		return Vector3.One * StudScale;
 	}
 
 	private static IEnumerable<Node> DescendantNodes(Node node)

@@ -571,7 +571,7 @@ public partial class ZoetropeLuaVM : Node
 
         _lastReportWriteAt = _clock;
         // Writes are throttled to at most one every 2 seconds of VM clock time.
-        _nextReportWriteAt = _clock + 2d;
+        _nextReportWriteAt = _clock + ReportMinIntervalSeconds;
     }
 
     private void RequestReportWrite()

@@ -19,7 +19,7 @@ public partial class ZoetropeLuaVM : Node {
         // forever when every task is sleeping or waiting on an event.
         var inspected = _tasks.Count;
         var inspectedCount = 0;
-        while (_tasks.Count > 0 && inspectedCount < inspected && _lastFrameResumedTasks < 4) {
+        while (_tasks.Count > 0 && inspectedCount < inspected && _lastFrameResumedTasks < MaxTaskResumesPerFrame) {
             // The cursor can point past the end after tasks are removed, so it wraps to 0 before
             // indexing.
             if (_taskCursor >= _tasks.Count) _taskCursor = 0;
@@ -121,7 +121,7 @@ public partial class ZoetropeLuaVM : Node {
     private double BusyYieldDelay(VmTask task) {
         task.BusyYieldStreak++;
         _busyYieldDeferrals++;
-        return Math.Min(BusyYieldMaxSeconds, 0.05 * Math.Min(5, task.BusyYieldStreak));
+        return Math.Min(BusyYieldMaxSeconds, BusyYieldBaseSeconds * Math.Min(5, task.BusyYieldStreak));
     }
 
     private void FinishTask(VmTask task) {
@@ -146,7 +146,7 @@ public partial class ZoetropeLuaVM : Node {
         var values = handler.PendingValues;
         handler.PendingValues = Array.Empty<DynValue>();
         handler.HasPendingValues = false;
-        var delay = Math.Max(1.0 / 30.0, handler.NextFireAt - _clock);
+        var delay = Math.Max(EventHandlerMinIntervalSeconds, handler.NextFireAt - _clock);
         ScheduleEventHandler(handler, values, delay);
     }
 
@@ -159,7 +159,7 @@ public partial class ZoetropeLuaVM : Node {
         var due = _timedActions.Where(item => item.WakeAt <= _clock).ToArray();
         _lastFrameDueActions = due.Length;
         _lastFrameRanActions = 0;
-        foreach (var action in due.Take(8)) {
+        foreach (var action in due.Take(MaxTimedActionsPerFrame)) {
             // The action is removed before it is invoked, so an action that throws or re-schedules
             // itself is never run twice from the same entry; one already removed is skipped.
             if (!_timedActions.Remove(action)) continue;

@@ -72,7 +72,7 @@ public partial class ZoetropeLuaVM : Node
                 }
                 // Engine space is half the script's scale: a script position of (10, 4, 0) puts
                 // the node at (5, 2, 0); the getter divides by 0.5 to undo it.
-                if (obj.Node is Node3D node) node.GlobalPosition = VectorFromDyn(value) * 0.5f;
+                if (obj.Node is Node3D node) node.GlobalPosition = VectorFromDyn(value) * StudScale;
                 break;
             case "size":
                 StoreValue(obj, key, value);
@@ -186,13 +186,13 @@ public partial class ZoetropeLuaVM : Node
                 // Reads the live node position and undoes the 0.5 engine scale, so a node at (5,
                 // 2, 0) reports (10, 4, 0); the stored value is used only when there is no 3D
                 // node.
-                if ((object?)obj.Node is Node3D posNode) return MakeVector(context, posNode.GlobalPosition / 0.5f);
+                if ((object?)obj.Node is Node3D posNode) return MakeVector(context, posNode.GlobalPosition / StudScale);
                 return StoredValueForContext(context, obj, key, MakeVector(context, Vector3.Zero));
             case "velocity":
                 // Velocities are scaled the same way as positions, so an engine speed of 3 reads
                 // back as 6.
-                if ((object?)obj.Node is RigidBody3D body) return MakeVector(context, body.LinearVelocity / 0.5f);
-                if ((object?)obj.Node is CharacterBody3D character) return MakeVector(context, character.Velocity / 0.5f);
+                if ((object?)obj.Node is RigidBody3D body) return MakeVector(context, body.LinearVelocity / StudScale);
+                if ((object?)obj.Node is CharacterBody3D character) return MakeVector(context, character.Velocity / StudScale);
                 return StoredValueForContext(context, obj, key, DynValue.Nil);
             case "rotvelocity":
             case "rotationalvelocity":
@@ -233,7 +233,7 @@ public partial class ZoetropeLuaVM : Node
             case "walkspeed":
                 // Engine speed is half the script's walk speed, so the controller default of 8
                 // reads as 16, the same as the fallback when there is no node.
-                return (object?)obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "speed", 8.0) / 0.50) : StoredValueForContext(context, obj, "WalkSpeed", DynValue.NewNumber(16));
+                return (object?)obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "speed", 8.0) / StudScale) : StoredValueForContext(context, obj, "WalkSpeed", DynValue.NewNumber(16));
             case "jumppower":
                 // Jump power is engine jump velocity divided by 0.21, so the controller default of
                 // 10.5 reads as 50, the same as the fallback when there is no node.

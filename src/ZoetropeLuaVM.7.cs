@@ -135,7 +135,7 @@ public partial class ZoetropeLuaVM : Node
 
 		if (ReferenceEquals(rbxEvent.Owner, _players) && (rbxEvent.Name.Equals("PlayerAdded", StringComparison.OrdinalIgnoreCase) || rbxEvent.Name.Equals("ChildAdded", StringComparison.OrdinalIgnoreCase)))
 		{
-			ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-_localPlayer.Id) }), 1.0 / 30.0);
+			ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-_localPlayer.Id) }), EventHandlerMinIntervalSeconds);
 			_lateLocalPlayerReplays++;
 			RequestReportWrite();
 		}
@@ -144,7 +144,7 @@ public partial class ZoetropeLuaVM : Node
 			var character = ExistingObjectByPath("game.Players.LocalPlayer.Character");
 			if (character != null)
 			{
-				ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-character.Id) }), 1.0 / 30.0);
+				ScheduleEventHandler(handler, ConvertEventValues(handler.Context, new[] { DynValue.NewNumber(-character.Id) }), EventHandlerMinIntervalSeconds);
 				_lateLocalPlayerReplays++;
 				RequestReportWrite();
 			}
@@ -317,7 +317,7 @@ public partial class ZoetropeLuaVM : Node
 				continue;
 			}
 			var objectPath = CurrentObjectPath(obj);
-			StartScriptObject(obj, objectPath, obj.ScriptSourcePath, obj.ScriptPlan, 1.0 / 30.0);
+			StartScriptObject(obj, objectPath, obj.ScriptSourcePath, obj.ScriptPlan, MinSchedulerYieldSeconds);
 		}
 	}
 

@@ -212,7 +212,7 @@ public partial class ZoetropeLuaVM : Node
         Vector3 size = HostSize(host);
         // Lifts the GUI root above the host's centre by a quarter of its Y size plus a small gap;
         // e.g. a host 2 units tall puts it at 2 * 0.5 * 0.5 + 0.035 = 0.535.
-        node.Position = new Vector3(0, size.Y * 0.5f * 0.5f + 0.035f, 0);
+        node.Position = new Vector3(0, size.Y * 0.5f * StudScale + 0.035f, 0);
         // Billboards keep zero rotation; every other world root is tipped -90 degrees about X so
         // it lies flat on the host's top face.
         node.Rotation = obj.ClassName.Equals("BillboardGui", StringComparison.OrdinalIgnoreCase)

@@ -76,9 +76,9 @@ public partial class ZoetropeLuaVM : Node {
 
 	Node CreatePart(RbxObject obj) {
 	var part = new RigidBody3D { Name = obj.Name, ContinuousCd = true, Mass = 1f };
-	var mesh = new MeshInstance3D { Mesh = new BoxMesh { Size = Vector3.One * 0.5f } };
+	var mesh = new MeshInstance3D { Mesh = new BoxMesh { Size = Vector3.One * StudScale } };
 	part.AddChild(mesh);
-	var shape = new CollisionShape3D { Shape = new BoxShape3D { Size = Vector3.One * 0.5f } };
+	var shape = new CollisionShape3D { Shape = new BoxShape3D { Size = Vector3.One * StudScale } };
 	part.AddChild(shape);
 	part.SetMeta("roblox_path", obj.Path);
 	part.SetMeta("roblox_class", obj.ClassName);
@@ -96,7 +96,7 @@ public partial class ZoetropeLuaVM : Node {
 	if (obj.Node == null) return;
 	if (TryStoredValue(obj, "Size", out var size) && IsVector(size)) SetPartSize(obj, VectorFromDyn(size));
 	if (TryStoredValue(obj, "CFrame", out var cf) && IsCFrame(cf)) SetCFrame(obj, CFrameFromDyn(cf));
-	else if (TryStoredValue(obj, "Position", out var position) && IsVector(position) && obj.Node is Node3D node3D) node3D.GlobalPosition = VectorFromDyn(position) * 0.5f;
+	else if (TryStoredValue(obj, "Position", out var position) && IsVector(position) && obj.Node is Node3D node3D) node3D.GlobalPosition = VectorFromDyn(position) * StudScale;
 	if (TryStoredValue(obj, "BrickColor", out var brickColor) && obj.Node != null) SetColor(obj.Node, ColorFromDyn(brickColor));
 	else if (TryStoredValue(obj, "Color", out var colorValue) && obj.Node != null) SetColor(obj.Node, ColorFromDyn(colorValue));
 	if (TryStoredValue(obj, "Transparency", out var transparency) && transparency.Type == DataType.Number) SetTransparency(obj.Node, (float)transparency.Number);
@@ -150,7 +150,7 @@ public partial class ZoetropeLuaVM : Node {
 	if (actuator.Kind.Equals("BodyVelocity", StringComparison.OrdinalIgnoreCase)) {
 	// Script units are half-scale in the engine. A script velocity of 10 moves the node at 5
 	// engine units per second.
-	var world = actuator.Velocity * 0.5f;
+	var world = actuator.Velocity * StudScale;
 	if (actuator.Target.Node is RigidBody3D rigid) rigid.LinearVelocity = world;
 	else if (actuator.Target.Node is CharacterBody3D body) body.Velocity = world;
 	else if (actuator.Target.Node is Node3D node) node.GlobalPosition += world * delta;
@@ -163,13 +163,13 @@ public partial class ZoetropeLuaVM : Node {
 	// For bodies that are not rigid, force becomes an acceleration through a fixed divisor of 2000
 	// on the scaled force. For example, Force 4000 becomes 4000 * 0.5 / 2000 = 1 unit/s². Rigid
 	// bodies get the scaled force directly, and the engine applies their mass.
-	var accel = actuator.Force * 0.5f * (1f / 2000f);
-	if (actuator.Target.Node is RigidBody3D rigid) rigid.ApplyCentralForce(actuator.Force * 0.5f);
+	var accel = actuator.Force * StudScale * (1f / 2000f);
+	if (actuator.Target.Node is RigidBody3D rigid) rigid.ApplyCentralForce(actuator.Force * StudScale);
 	else if (actuator.Target.Node is CharacterBody3D body) body.Velocity += accel * delta;
 	else if (actuator.Target.Node is Node3D node) node.GlobalPosition += accel * delta;
 	}
 	else if (actuator.Target.Node is Node3D node3D) {
-	var goal = ScaleTransform(actuator.Goal, 0.5f);
+	var goal = ScaleTransform(actuator.Goal, StudScale);
 	// The blend factor grows with Power relative to Damping and never drops below delta. For
 	// example, delta 0.016, Power 3000 and Damping 500 give 0.016 * 6 = 0.096 of the remaining
 	// rotation this frame. The result is clamped at 1, so a long frame snaps to the goal instead
@@ -212,8 +212,8 @@ public partial class ZoetropeLuaVM : Node {
 	var result = camera.GetWorld3D().DirectSpaceState.IntersectRay(query);
 	// When the ray hits nothing, its far end, 5000 engine units out, is used. Dividing by 0.5
 	// converts back to script units, so 5000 becomes 10000.
-	if (result.Count == 0) return new Transform3D(camera.GlobalBasis, to / 0.5f);
-	var position = result["position"].AsVector3() / 0.5f;
+	if (result.Count == 0) return new Transform3D(camera.GlobalBasis, to / StudScale);
+	var position = result["position"].AsVector3() / StudScale;
 	return new Transform3D(camera.GlobalBasis, position);
 	}
 
@@ -409,13 +409,13 @@ public partial class ZoetropeLuaVM : Node {
 	// With no camera or a duration of zero or less, the camera snaps to the goal and
 	// InterpolationFinished fires at once.
 	if (camera == null || duration <= 0) {
-	if (camera != null) camera.GlobalTransform = ScaleTransform(goal, 0.5f);
+	if (camera != null) camera.GlobalTransform = ScaleTransform(goal, StudScale);
 	FireEvent(GetEvent(obj, "InterpolationFinished"));
 	return DynValue.Nil;
 	}
 	// A tween's Start and Goal are in engine units. Goal is halved here so that UpdateCameraTween
 	// can interpolate between two transforms on the same scale.
-	_cameraTween = new CameraTween { CameraObject = obj, Camera = camera, Start = camera.GlobalTransform, Goal = ScaleTransform(goal, 0.5f), StartAt = _clock, EndAt = _clock + duration };
+	_cameraTween = new CameraTween { CameraObject = obj, Camera = camera, Start = camera.GlobalTransform, Goal = ScaleTransform(goal, StudScale), StartAt = _clock, EndAt = _clock + duration };
 	return DynValue.Nil;
 	}
 

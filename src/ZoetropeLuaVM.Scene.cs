@@ -65,7 +65,7 @@ public partial class ZoetropeLuaVM : Node
         {
             var part = ObjectFromDyn(value);
             if (part?.Node is Node3D node)
-                MoveHumanoidTo(obj, node.GlobalPosition / 0.5f);
+                MoveHumanoidTo(obj, node.GlobalPosition / StudScale);
         }
         else if (obj.Node != null && obj.Node.HasMethod("vm_set_humanoid_property"))
         {
@@ -123,7 +123,7 @@ public partial class ZoetropeLuaVM : Node
     {
         if (humanoid.Node != null && humanoid.Node.HasMethod("vm_call_humanoid_method"))
         {
-            var args = new Godot.Collections.Array { robloxPosition * 0.5f };
+            var args = new Godot.Collections.Array { robloxPosition * StudScale };
             humanoid.Node.Call("vm_call_humanoid_method", "MoveTo", args);
         }
         else if (humanoid.Parent != null)
@@ -134,7 +134,7 @@ public partial class ZoetropeLuaVM : Node
 
     private void MoveObjectTo(RbxObject obj, Vector3 robloxPosition)
     {
-        var godotPosition = robloxPosition * 0.5f;
+        var godotPosition = robloxPosition * StudScale;
         if (obj.Node is Node3D node3d)
         {
             node3d.GlobalPosition = godotPosition;
@@ -251,7 +251,7 @@ public partial class ZoetropeLuaVM : Node
     {
         var camera = GetViewport().GetCamera3D();
         if (camera == null)
-            return target.Node is Node3D node3d ? node3d.GlobalPosition / 0.5f : Vector3.Zero;
+            return target.Node is Node3D node3d ? node3d.GlobalPosition / StudScale : Vector3.Zero;
         var mouse = GetViewport().GetMousePosition();
         var origin = camera.ProjectRayOrigin(mouse);
         var direction = camera.ProjectRayNormal(mouse);
@@ -266,7 +266,7 @@ public partial class ZoetropeLuaVM : Node
             var distance = (planeY - origin.Y) / direction.Y;
             // Only hits in front of the camera and closer than 5000 units are accepted.
             if (distance > 0 && distance < 5000)
-                return (origin + direction * distance) / 0.5f;
+                return (origin + direction * distance) / StudScale;
         }
         return MouseHitTransform().Origin;
     }
@@ -358,7 +358,7 @@ public partial class ZoetropeLuaVM : Node
             RotateVehicleNodes(nodes, moveNode.GlobalPosition, yawDelta);
         // In Godot, forward is -Z of the seat's basis.
         var forward = -moveNode.GlobalTransform.Basis.Z.Normalized();
-        var movement = forward * throttle * maxSpeed * 0.5f * delta;
+        var movement = forward * throttle * maxSpeed * StudScale * delta;
         foreach (var node in nodes)
             node.GlobalPosition += movement;
     }
@@ -492,7 +492,7 @@ public partial class ZoetropeLuaVM : Node
             // Humanoid tuning is rescaled for the Godot controller. A WalkSpeed of 16 is sent as
             // 8, and a JumpPower of 50 is sent as 10.5.
             if (propertyName.Equals("WalkSpeed", StringComparison.OrdinalIgnoreCase))
-                return value.Number * 0.5;
+                return value.Number * StudScale;
             if (propertyName.Equals("JumpPower", StringComparison.OrdinalIgnoreCase) || propertyName.Equals("JumpHeight", StringComparison.OrdinalIgnoreCase))
                 return value.Number * 0.21;
         }
@@ -507,7 +507,7 @@ public partial class ZoetropeLuaVM : Node
             Variant.Type.Int => DynValue.NewNumber(result.AsInt64()),
             Variant.Type.Float => DynValue.NewNumber(result.AsDouble()),
             Variant.Type.String => DynValue.NewString(result.AsString()),
-            Variant.Type.Vector3 => MakeVector(context, result.AsVector3() / 0.5f),
+            Variant.Type.Vector3 => MakeVector(context, result.AsVector3() / StudScale),
             Variant.Type.Nil => DynValue.Nil,
             _ => DynValue.Nil
         };
