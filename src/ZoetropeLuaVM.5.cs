@@ -186,13 +186,13 @@ public partial class ZoetropeLuaVM : Node
                 // Reads the live node position and undoes the 0.5 engine scale, so a node at (5,
                 // 2, 0) reports (10, 4, 0); the stored value is used only when there is no 3D
                 // node.
-                if ((object?)obj.Node is Node3D posNode) return MakeVector(context, posNode.GlobalPosition / StudScale);
+                if (obj.Node is Node3D posNode) return MakeVector(context, posNode.GlobalPosition / StudScale);
                 return StoredValueForContext(context, obj, key, MakeVector(context, Vector3.Zero));
             case "velocity":
                 // Velocities are scaled the same way as positions, so an engine speed of 3 reads
                 // back as 6.
-                if ((object?)obj.Node is RigidBody3D body) return MakeVector(context, body.LinearVelocity / StudScale);
-                if ((object?)obj.Node is CharacterBody3D character) return MakeVector(context, character.Velocity / StudScale);
+                if (obj.Node is RigidBody3D body) return MakeVector(context, body.LinearVelocity / StudScale);
+                if (obj.Node is CharacterBody3D character) return MakeVector(context, character.Velocity / StudScale);
                 return StoredValueForContext(context, obj, key, DynValue.Nil);
             case "rotvelocity":
             case "rotationalvelocity":
@@ -204,12 +204,12 @@ public partial class ZoetropeLuaVM : Node
             case "cframe":
                 // The transform is scaled by 2 to return it to script units, matching how
                 // positions are read.
-                if ((object?)obj.Node is Node3D cframeNode) return MakeCFrame(context, ScaleTransform(cframeNode.GlobalTransform, 2f));
+                if (obj.Node is Node3D cframeNode) return MakeCFrame(context, ScaleTransform(cframeNode.GlobalTransform, 2f));
                 return StoredValueForContext(context, obj, key, MakeCFrame(context, Transform3D.Identity));
             case "coordinateframe":
                 // Unlike "cframe", this never falls back to a stored value: an object with no 3D
                 // node always reads the identity frame.
-                return (object?)obj.Node is Node3D coordinateNode ? MakeCFrame(context, ScaleTransform(coordinateNode.GlobalTransform, 2f)) : MakeCFrame(context, Transform3D.Identity);
+                return obj.Node is Node3D coordinateNode ? MakeCFrame(context, ScaleTransform(coordinateNode.GlobalTransform, 2f)) : MakeCFrame(context, Transform3D.Identity);
             case "focus": return StoredValueForContext(context, obj, "Focus", MakeCFrame(context, Transform3D.Identity));
             case "cameratype": return StoredValueForContext(context, obj, "CameraType", DynValue.NewString("Custom"));
             case "rotation": return StoredValueForContext(context, obj, "Rotation", DynValue.NewNumber(0));
@@ -217,7 +217,7 @@ public partial class ZoetropeLuaVM : Node
             case "absoluteposition": return MakeVector2(context, AbsolutePositionFor(obj));
             case "size":
                 // A size kept in node metadata takes priority over the stored script value.
-                if ((object?)obj.Node is not null && obj.Node.HasMeta("olympic_size")) return MakeVector(context, VariantToVector(obj.Node.GetMeta("olympic_size")));
+                if (obj.Node is not null && obj.Node.HasMeta("olympic_size")) return MakeVector(context, VariantToVector(obj.Node.GetMeta("olympic_size")));
                 return StoredValueForContext(context, obj, key, MakeVector(context, Vector3.One));
             case "anchored":
                 return StoredValueForContext(context, obj, key, DynValue.NewBoolean(obj.Node?.HasMeta("roblox_anchored") == true && obj.Node.GetMeta("roblox_anchored").AsBool()));
@@ -229,15 +229,15 @@ public partial class ZoetropeLuaVM : Node
                 return DynValue.NewNumber(obj.Node?.HasMeta("roblox_transparency") == true ? obj.Node.GetMeta("roblox_transparency").AsDouble() : 0d);
             case "health": return DynValue.NewNumber(GetHealth(obj));
             case "maxhealth":
-                return (object?)obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "max_health", 100.0)) : StoredValueForContext(context, obj, "MaxHealth", DynValue.NewNumber(100));
+                return obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "max_health", 100.0)) : StoredValueForContext(context, obj, "MaxHealth", DynValue.NewNumber(100));
             case "walkspeed":
                 // Engine speed is half the script's walk speed, so the controller default of 8
                 // reads as 16, the same as the fallback when there is no node.
-                return (object?)obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "speed", 8.0) / StudScale) : StoredValueForContext(context, obj, "WalkSpeed", DynValue.NewNumber(16));
+                return obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "speed", 8.0) / StudScale) : StoredValueForContext(context, obj, "WalkSpeed", DynValue.NewNumber(16));
             case "jumppower":
                 // Jump power is engine jump velocity divided by 0.21, so the controller default of
                 // 10.5 reads as 50, the same as the fallback when there is no node.
-                return (object?)obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "jump_velocity", 10.5) / 0.21) : StoredValueForContext(context, obj, "JumpPower", DynValue.NewNumber(50));
+                return obj.Node is not null ? DynValue.NewNumber(GetControllerNumber(obj, "jump_velocity", 10.5) / 0.21) : StoredValueForContext(context, obj, "JumpPower", DynValue.NewNumber(50));
             case "sit":
             case "platformstand":
             case "disabled":

@@ -223,7 +223,7 @@ public partial class ZoetropeLuaVM : Node
     private static void PlaceWorldGuiChild(RbxObject obj, Node3D node) {
         // Stacks children 0.004 units apart along Z per ZIndex step so overlapping images sort by
         // ZIndex; ZIndex 3 sits at 0.012.
-        float depth = (float)GetStoredNumber(obj, "ZIndex", 1) * 0.004f;
+        float depth = GetStoredNumber(obj, "ZIndex", 1) * 0.004f;
         node.Position = new Vector3(0, 0, depth);
         node.Rotation = Vector3.Zero;
     }

@@ -233,7 +233,7 @@ public partial class ZoetropeLuaVM : Node {
 	if (shapeTarget != null) return shapeTarget;
 	var node = result["collider"].AsGodotObject() as Node;
 	while (node != null) {
-	if (node.HasMeta("roblox_path")) return ResolvePath(((Variant)node.GetMeta("roblox_path")).AsString(), node.GetClass());
+	if (node.HasMeta("roblox_path")) return ResolvePath(node.GetMeta("roblox_path").AsString(), node.GetClass());
 	node = node.GetParent();
 	}
 	return null;
@@ -248,8 +248,8 @@ public partial class ZoetropeLuaVM : Node {
 	var node = collider.ShapeOwnerGetOwner(owner) as Node;
 	while (node != null) {
 	if (node.HasMeta("roblox_path")) {
-	var path = ((Variant)node.GetMeta("roblox_path")).AsString();
-	var className = node.HasMeta("roblox_class") ? ((Variant)node.GetMeta("roblox_class")).AsString() : "Part";
+	var path = node.GetMeta("roblox_path").AsString();
+	var className = node.HasMeta("roblox_class") ? node.GetMeta("roblox_class").AsString() : "Part";
 	return ResolvePath(path, className);
 	}
 	node = node.GetParent();

@@ -581,7 +581,7 @@ public partial class ZoetropeLuaVM : Node
         foreach (var pair in source.Values)
             clone.Values[pair.Key] = pair.Value;
         if (source.Node != null)
-            clone.Node = (Node)source.Node.Duplicate();
+            clone.Node = source.Node.Duplicate();
         foreach (var child in source.Children)
             SetParent(CloneObject(child), clone, false);
         return clone;
