@@ -251,9 +251,9 @@ public partial class ZoetropeLuaVM : Node {
         // A later public bind still fires them once, because _localCharacterBound stays false when
         // no controller was found.
         BindLocalCharacter(FindHumanoidController(), fireEvents: false);
-        var humanoid = ResolvePath("game.Players.LocalPlayer.Character.Humanoid", "Humanoid");
-        var hrp = ResolvePath("game.Players.LocalPlayer.Character.HumanoidRootPart", "Part");
-        var torso = ResolvePath("game.Players.LocalPlayer.Character.Torso", "Part");
+        ResolvePath("game.Players.LocalPlayer.Character.Humanoid", "Humanoid");
+        ResolvePath("game.Players.LocalPlayer.Character.HumanoidRootPart", "Part");
+        ResolvePath("game.Players.LocalPlayer.Character.Torso", "Part");
         ResolvePath("game.Players.LocalPlayer.Character.Head", "Part");
         EnsureLocalR6Facade(character);
         _playerGui = ResolvePath("game.Players.LocalPlayer.PlayerGui", "PlayerGui");

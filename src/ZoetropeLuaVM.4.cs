@@ -100,7 +100,7 @@ public partial class ZoetropeLuaVM : Node
 			case "getchildrenplayers": return Method((_, _) => MakeObjectArray(context, _localPlayer == null ? Array.Empty<RbxObject>() : new[] { _localPlayer }), key);
 			case "getmouse": return Method((_, _) => WrapObject(context, _mouse), key);
 			case "distancefromcharacter": return Method((_, args) => DynValue.NewNumber(DistanceFromCharacter(obj, VectorFromDyn(Arg(args, 0)))), key);
-			case "additem": return Method((_, args) => { var item = ObjectArg(args, 0); var delay = NumberArg(args, 1); ScheduleDestroy(item, delay); return DynValue.Nil; }, key);
+			case "additem": return Method((_, args) => { ScheduleDestroy(ObjectArg(args, 0), NumberArg(args, 1)); return DynValue.Nil; }, key);
 			case "takedamage": return Method((_, args) => { TakeDamage(obj, NumberArg(args, 0)); return DynValue.Nil; }, key);
 			case "changestate":
 			case "setstateenabled":

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 public partial class ZoetropeLuaVM : Node {
 	static StyleBoxFlat MakeStyleBox(Color background, Color border, float alpha) {
-	var s = new StyleBoxFlat {
+	return new StyleBoxFlat {
 	BgColor = WithAlpha(background, alpha),
 	BorderColor = border,
 	BorderWidthLeft = alpha > 0 ? 1 : 0,
@@ -21,7 +21,6 @@ public partial class ZoetropeLuaVM : Node {
 	CornerRadiusBottomRight = 2,
 	CornerRadiusBottomLeft = 2
 	};
-	return s;
 	}
 
 	static Color WithAlpha(Color color, float alpha) { return new Color(color.R, color.G, color.B, Mathf.Clamp(alpha, 0f, 1f)); }
