@@ -113,16 +113,16 @@ public partial class ZoetropeLuaVM : Node
     {
         if (string.IsNullOrWhiteSpace(message)) return;
         // A blank speaker name falls back to a fixed display name; other names are trimmed.
-        string sName = string.IsNullOrWhiteSpace(speaker) ? "Marlow" : speaker.Trim();
+        string speakerName = string.IsNullOrWhiteSpace(speaker) ? "Marlow" : speaker.Trim();
         _chatMessages.Add(new Godot.Collections.Dictionary
         {
             ["time"] = _clock,
             ["targetPath"] = playerId,
-            ["speaker"] = sName,
+            ["speaker"] = speakerName,
             ["message"] = message,
             ["source"] = "cloudflare-room",
         });
-        AppendChatLine(sName, message);
+        AppendChatLine(speakerName, message);
         if (_chat is not null)
             FireEvent(GetEvent(_chat, "MessagePosted"), DynValue.Nil, DynValue.NewString(message));
         RequestReportWrite();

@@ -410,10 +410,10 @@ public partial class ZoetropeLuaVM : Node
         if (index >= 0)
         {
             var suffix = candidate[(index + marker.Length)..];
-            var recentRoot = ProjectSettings.GlobalizePath("res://generated/scripts/" + suffix);
-            if (System.IO.File.Exists(recentRoot))
+            var generatedPath = ProjectSettings.GlobalizePath("res://generated/scripts/" + suffix);
+            if (System.IO.File.Exists(generatedPath))
             {
-                return recentRoot;
+                return generatedPath;
             }
         }
 
@@ -422,10 +422,10 @@ public partial class ZoetropeLuaVM : Node
         if (sourceIndex >= 0)
         {
             var suffix = sourcePath[(sourceIndex + marker.Length)..];
-            var recentRoot = ProjectSettings.GlobalizePath("res://generated/scripts/" + suffix);
-            if (System.IO.File.Exists(recentRoot))
+            var generatedPath = ProjectSettings.GlobalizePath("res://generated/scripts/" + suffix);
+            if (System.IO.File.Exists(generatedPath))
             {
-                return recentRoot;
+                return generatedPath;
             }
         }
 

@@ -32,7 +32,7 @@ public partial class ZoetropeLuaVM : Node
     private Table BuildVector2Metatable(ScriptContext context)
     {
         var metatable = new Table(context.Engine);
-        metatable.Set("__index", Callback((s, args) =>
+        metatable.Set("__index", Callback((_, args) =>
         {
             var table = Arg(args, 0).Table;
             // Keys are lowercased, so Magnitude and magnitude resolve alike; unknown keys fall
@@ -133,7 +133,7 @@ public partial class ZoetropeLuaVM : Node
     private Table BuildCFrameMetatable(ScriptContext context)
     {
         var metatable = new Table(context.Engine);
-        metatable.Set("__index", Callback((s, args) =>
+        metatable.Set("__index", Callback((_, args) =>
         {
             var frame = CFrameFromDyn(Arg(args, 0));
             var key = Arg(args, 1).CastToString().ToLowerInvariant();

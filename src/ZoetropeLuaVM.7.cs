@@ -39,12 +39,12 @@ public partial class ZoetropeLuaVM : Node
 	private static Table BuildColorMetatable(ScriptContext context)
 	{
 		var meta = new Table(context.Engine);
-		meta.Set("__index", Callback((context, args) =>
+		meta.Set("__index", Callback((_, args) =>
 		{
 			var self = Arg(args, 0).Table;
 			return SafeRawGet(self, Arg(args, 1));
 		}, "Color3.__index"));
-		meta.Set("__eq", Callback((context, args) =>
+		meta.Set("__eq", Callback((_, args) =>
 		{
 			var a = Arg(args, 0);
 			var b = Arg(args, 1);
@@ -62,7 +62,7 @@ public partial class ZoetropeLuaVM : Node
 			var bc = ColorFromDyn(b);
 			return DynValue.NewBoolean(Mathf.Abs(ac.R - bc.R) <= 0.001f && Mathf.Abs(ac.G - bc.G) <= 0.001f && Mathf.Abs(ac.B - bc.B) <= 0.001f);
 		}, "Color3.__eq"));
-		meta.Set("__tostring", Callback((context, args) =>
+		meta.Set("__tostring", Callback((_, args) =>
 		{
 			var self = Arg(args, 0);
 			if (self.Type == DataType.Table && self.Table != null)
@@ -102,7 +102,7 @@ public partial class ZoetropeLuaVM : Node
 		rbxEvent.Handlers.Add(handler);
 		ReplayExistingStateForLateConnection(rbxEvent, handler);
 		var connection = new Table(context.Engine);
-		connection.Set("disconnect", Method((context, args) =>
+		connection.Set("disconnect", Method((_, _) =>
 		{
 			handler.Connected = false;
 			rbxEvent.Handlers.Remove(handler);
@@ -195,9 +195,9 @@ public partial class ZoetropeLuaVM : Node
 			{
 				EnterSeat(fallbackParent);
 			}
-			var character = ResolvePath("game.Players.LocalPlayer.Character.HumanoidRootPart", "Part");
-			character.Node = node;
-			return DynValue.NewNumber(-character.Id);
+			var rootPart = ResolvePath("game.Players.LocalPlayer.Character.HumanoidRootPart", "Part");
+			rootPart.Node = node;
+			return DynValue.NewNumber(-rootPart.Id);
 		}
 		var path = node.HasMeta("roblox_path") ? node.GetMeta("roblox_path").AsString() : "";
 		var obj = path == "" ? fallbackParent.Children.FirstOrDefault(child => child.Node == node) ?? NewObject(node.Name, node.GetClass()) : ResolvePath(path, node.GetClass());

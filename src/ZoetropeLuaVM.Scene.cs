@@ -212,11 +212,11 @@ public partial class ZoetropeLuaVM : Node
             LogInteraction("dragger-up", dragger, null);
             return DynValue.Nil;
         }
-        if (action == "mousemove" && dragger.Values.TryGetValue("Target", out var current) && ObjectFromDyn(current) is { } target2)
+        if (action == "mousemove" && dragger.Values.TryGetValue("Target", out var current) && ObjectFromDyn(current) is { } draggedTarget)
         {
-            MoveDraggedTarget(dragger, target2);
-            target2.Values["LastDrag"] = DynValue.NewNumber(_clock);
-            SetValueChild(target2, "LastDrag", DynValue.NewNumber(_clock));
+            MoveDraggedTarget(dragger, draggedTarget);
+            draggedTarget.Values["LastDrag"] = DynValue.NewNumber(_clock);
+            SetValueChild(draggedTarget, "LastDrag", DynValue.NewNumber(_clock));
         }
         return DynValue.Nil;
     }
@@ -528,8 +528,8 @@ public partial class ZoetropeLuaVM : Node
 
     private static void SetTextRecursive(Node node, string text)
     {
-        if (node is Label3D l3d)
-            l3d.Text = text;
+        if (node is Label3D label3D)
+            label3D.Text = text;
         else if (node is Label label)
             label.Text = text;
         foreach (var child in node.GetChildren())
